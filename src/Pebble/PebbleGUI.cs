@@ -1922,8 +1922,8 @@ public class PebbleGUI : MonoBehaviour
 
         if (sounder == null)
         {
-            float curY = r.y + 20f;
-            GUI.Label(new Rect(r.x, curY, r.width, 40f), "✦ Sounder Not Detected ✦\nForge or equip an Ominous Sounder to access Pebble's harmonic tuning workshop.", GetTextStyle(12, false, TextAnchor.MiddleCenter, ColMutedText));
+            float topY = r.y + 20f;
+            GUI.Label(new Rect(r.x, topY, r.width, 40f), "✦ Sounder Not Detected ✦\nForge or equip an Ominous Sounder to access Pebble's harmonic tuning workshop.", GetTextStyle(12, false, TextAnchor.MiddleCenter, ColMutedText));
             return;
         }
 
@@ -1934,8 +1934,8 @@ public class PebbleGUI : MonoBehaviour
         // so the masterwork message shows regardless of flags.
         if (currentTier >= 6 && IsSounderAttuned(sounder, "Swamp", 2) && IsSounderAttuned(sounder, "Mountain", 3) && IsSounderAttuned(sounder, "Plains", 4) && IsSounderAttuned(sounder, "Mistlands", 5) && IsSounderAttuned(sounder, "Ashlands", 6))
         {
-            float curY = r.y + 60f;
-            GUI.Label(new Rect(r.x, curY, r.width, 50f), "✦ Masterwork Sounder (Tier 6) ✦\nYour Ominous Sounder is fully attuned to all realms of Valheim.\nEvery predator frequency resonates with supreme clarity.", GetTextStyle(12, true, TextAnchor.MiddleCenter, ColGreenText));
+            float topY = r.y + 60f;
+            GUI.Label(new Rect(r.x, topY, r.width, 50f), "✦ Masterwork Sounder (Tier 6) ✦\nYour Ominous Sounder is fully attuned to all realms of Valheim.\nEvery predator frequency resonates with supreme clarity.", GetTextStyle(12, true, TextAnchor.MiddleCenter, ColGreenText));
             return;
         }
 

@@ -118,7 +118,7 @@ public class PebblePlugin : BaseUnityPlugin
         {
             // m_harmony is null when the add-on was disabled, and unpatch errors are ignored
             // during teardown.
-            m_harmony?.UnpatchSelf();
+            m_harmony?.UnpatchAll(m_harmony.Id);
         }
         catch { }
     }

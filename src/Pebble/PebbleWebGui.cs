@@ -386,7 +386,7 @@ public class PebbleWebGui
         m_plugin.Ask((Action)delegate
         {
             PebblePricing.CreateDefaults();
-            PebblePricing.Save(overwrite: true);
+            PebblePricing.Save(announce: true);
             PebbleCompanion.RefreshAllScales();
             PebblePiece.RefreshPrefabPlacement();
         });
