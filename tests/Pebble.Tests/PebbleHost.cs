@@ -91,6 +91,17 @@ namespace Pebble.Tests
             for (int i = 0; i < frames; i++) Engine.Step(Frame);
         }
 
+        /// <summary>
+        /// Places the workshop the way the game does when the player builds it: an instance of
+        /// the registered prefab at a position in the world.
+        /// </summary>
+        public static PebbleCompanion PlacePebble(Vector3 position)
+        {
+            GameObject prefab = ZNetScene.instance.GetPrefab(PebblePiece.PrefabName);
+            GameObject placed = UnityEngine.Object.Instantiate(prefab, position, Quaternion.identity);
+            return placed.GetComponent<PebbleCompanion>();
+        }
+
         public static bool Logged(string text) => ManualLogSource.Lines.Any(l => l.Contains(text));
 
         public static void WriteCfg(System.Collections.Generic.IEnumerable<string> settings)
