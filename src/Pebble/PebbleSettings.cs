@@ -149,7 +149,7 @@ public static class PebbleSettings
         BeltWeightT4 = config.Bind("3 - PackGolem", "BeltWeightT4", 450f, "Carry weight bonus for Quality 4 Lift-Harness.");
         BeltWeightT5 = config.Bind("3 - PackGolem", "BeltWeightT5", 600f, "Carry weight bonus for Quality 5 Lift-Harness.");
         // This is a fraction, not a percentage: 0.15 means a 15 percent reduction.
-        BeltStaminaReduction = config.Bind("3 - PackGolem", "BeltStaminaReduction", 0.15f, "Sprint/jump stamina reduction fraction while carrying over 300kg.");
+        BeltStaminaReduction = config.Bind("3 - PackGolem", "BeltStaminaReduction", 0.15f, "Sprint/jump stamina reduction fraction while carrying over 250kg.");
 
         // These only switch shop tabs on and off. The tab contents come from the PebblePricing
         // data that the dashboard edits.
