@@ -1,8 +1,11 @@
 // Stand-in for the game engine's UnityEngine API: web requests for audio clips. Only local
-// file:// addresses are reached, and no audio decoder is present yet, so a request for an existing
-// file ends in a DataProcessingError and any other address in a ConnectionError.
+// file:// addresses are reached; any other address, or a missing file, ends in a ConnectionError.
+// MP3 files are decoded with the NLayer package; a file it can't decode, or any other audio type,
+// ends in a DataProcessingError.
 using System;
+using System.Collections.Generic;
 using System.IO;
+using NLayer;
 
 namespace UnityEngine.Networking;
 
@@ -68,16 +71,40 @@ public class DownloadHandler
 
 public class DownloadHandlerAudioClip : DownloadHandler
 {
+    readonly string m_name;
     readonly AudioType m_type;
 
-    public DownloadHandlerAudioClip(string url, AudioType audioType) { m_type = audioType; }
+    public DownloadHandlerAudioClip(string url, AudioType audioType)
+    {
+        m_name = Path.GetFileNameWithoutExtension(url ?? "");
+        m_type = audioType;
+    }
 
     public AudioClip audioClip { get; private set; }
 
     internal override string Receive(byte[] bytes)
     {
         base.Receive(bytes);
-        return (m_type == AudioType.MPEG ? "MP3" : m_type.ToString()) + " decoding is not available";
+        if (m_type != AudioType.MPEG) return m_type + " decoding is not available";
+        try
+        {
+            // NLayer gives interleaved floats, channels values per sample frame.
+            using var mp3 = new MpegFile(new MemoryStream(bytes));
+            var samples = new List<float>();
+            var buffer = new float[4096];
+            int read;
+            while ((read = mp3.ReadSamples(buffer, 0, buffer.Length)) > 0)
+                samples.AddRange(new ArraySegment<float>(buffer, 0, read));
+            int frames = mp3.Channels > 0 ? samples.Count / mp3.Channels : 0;
+            if (frames == 0) return "MP3 decoding failed: no audio frames";
+            audioClip = AudioClip.Create(m_name, frames, mp3.Channels, mp3.SampleRate, false);
+            audioClip.SetData(samples.ToArray(), 0);
+            return null;
+        }
+        catch (Exception e)
+        {
+            return "MP3 decoding failed: " + e.Message;
+        }
     }
 
     public static AudioClip GetContent(UnityWebRequest www) => (www?.downloadHandler as DownloadHandlerAudioClip)?.audioClip;
