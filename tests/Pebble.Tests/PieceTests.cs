@@ -119,12 +119,16 @@ namespace Pebble.Tests
             PebbleHost.Start();
             PebbleCompanion near = PebbleHost.PlacePebble(new Vector3(2f, 0f, 0f));
             PebbleCompanion far = PebbleHost.PlacePebble(new Vector3(20f, 0f, 0f));
+            PebbleCompanion talkedTo = PebbleHost.PlacePebble(new Vector3(0f, 0f, 7f));
+            talkedTo.Interact(PebbleHost.Player, false, false);
             PebbleHost.Step(3);
             Quaternion[] before = Bones(far);
             PebbleHost.Step(5);
 
             Assert.NotEqual(before, Bones(far));
             Assert.NotEqual(Bones(near), Bones(far));
+            // Beyond 6 m the open window keeps the talk clip in.
+            Assert.Equal(Bones(near), Bones(talkedTo));
         }
 
         [Fact]
@@ -146,7 +150,12 @@ namespace Pebble.Tests
         {
             PebbleHost.Start();
             PebbleCompanion pebble = PebbleHost.PlacePebble(new Vector3(3f, 0f, 0f));
-            PebbleHost.Step();
+            Transform visual = pebble.transform.Find("Pebble_Npc");
+            PebbleHost.Step(30);
+            Assert.True(visual.forward.x < -0.95f);
+            Assert.Null(Chat.instance.GetNpcText(pebble.gameObject));
+            Engine.Step(91f);
+            Assert.Contains(Chat.instance.GetNpcText(pebble.gameObject), PebbleDialog.Data.Random.Select(l => l.Text));
 
             Assert.True(pebble.GetComponent<ZNetView>().GetZDO().Persistent);
             Assert.Contains("Talk", pebble.GetHoverText());
@@ -158,9 +167,61 @@ namespace Pebble.Tests
             PebbleHost.Step();
             Assert.False(PebbleGUI.IsOpen);
 
-            PebbleCompanion.CommitPlacement(5f, 0f, 0f, 0f, 0f);
+            // Offsets are metres whatever the scale; the prefab for the next build moves too.
+            PebbleCompanion.CommitPlacement(5f, 1.5f, 0f, 0f, 90f);
             Assert.Equal(3f, PebblePricing.Data.Workshop.NpcScale);
             Assert.Equal(Vector3.one * 3f, pebble.transform.localScale);
+            Assert.Equal(4.5f, visual.position.x, 3);
+            Assert.Equal(0.5f, pebble.GetComponent<CapsuleCollider>().center.x, 3);
+            Assert.Equal(Vector3.one * 3f, Workshop.transform.localScale);
+            Assert.Equal(90f, Workshop.transform.Find("Pebble_Npc").localEulerAngles.y, 1);
+        }
+        [Fact]
+        public void StrayGolemsNearAPebbleAreRemovedOnceTheRoutineHasWaited()
+        {
+            PebbleHost.Start();
+            GameObject golem = ZNetScene.instance.GetPrefab("StoneGolem");
+            PebbleHost.PlacePebble(Vector3.zero);
+            GameObject near = UnityEngine.Object.Instantiate(golem, new Vector3(2f, 0f, 0f), Quaternion.identity);
+            GameObject far = UnityEngine.Object.Instantiate(golem, new Vector3(10f, 0f, 0f), Quaternion.identity);
+            PebbleHost.Step();
+            Assert.True(near != null);
+
+            Engine.Step(11f);
+            PebbleHost.Step(2);
+            Assert.True(near == null);
+            Assert.True(far != null);
+            Assert.Equal(1, ZDOMan.instance.GetAllZDOs().Count(z => z.GetPrefab() == "StoneGolem".GetStableHashCode()));
+
+            PebbleHost.Start("2 - Workshop Piece/CleanupStrayGolems=false");
+            PebbleHost.PlacePebble(Vector3.zero);
+            near = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("StoneGolem"), new Vector3(2f, 0f, 0f), Quaternion.identity);
+            Engine.Step(11f);
+            PebbleHost.Step(2);
+            Assert.True(near != null);
+        }
+
+        [Fact]
+        public void OpenWindowCountsAsInventoryAndStoreAndTheBuildGhostTakesThePlacement()
+        {
+            PebbleHost.Start();
+            PebbleCompanion pebble = PebbleHost.PlacePebble(new Vector3(2f, 0f, 0f));
+            PlayerController controller = PebbleHost.Player.GetComponent<PlayerController>();
+            MethodInfo inInventory = typeof(PlayerController).GetMethod("InInventoryEtc", BindingFlags.Instance | BindingFlags.NonPublic);
+
+            pebble.Interact(PebbleHost.Player, false, false);
+            Assert.True((bool)inInventory.Invoke(controller, null));
+            Assert.True(StoreGui.IsVisible());
+            PebbleGUI.Instance.Close();
+            Assert.False((bool)inInventory.Invoke(controller, null));
+            Assert.False(StoreGui.IsVisible());
+
+            PebbleHost.Player.SetSelectedPiece(Workshop);
+            PebbleHost.Step();
+            PebbleSettings.NpcScale.Value = 1.5f;
+            PebbleHost.Step();
+            var ghost = (GameObject)Field(PebbleHost.Player, "m_placementGhost");
+            Assert.Equal(Vector3.one * 1.5f, ghost.transform.localScale);
         }
     }
 }
