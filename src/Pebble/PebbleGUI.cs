@@ -414,7 +414,7 @@ public class PebbleGUI : MonoBehaviour
         }
         else if (m_activeTab == 6)
         {
-            DrawBountiesTab(bodyRect, player);
+            DrawBounties(bodyRect);
         }
         else if (hasOminous && m_activeTab == 7)
         {
@@ -505,6 +505,12 @@ public class PebbleGUI : MonoBehaviour
 
     private void DrawBackpackSubcard(Rect r, Player player)
     {
+        if (!PebbleSettings.PackUpgradesEnabled.Value)
+        {
+            GUI.Label(r, "Backpack upgrades are turned off in the Pebble config.");
+            return;
+        }
+
         Inventory inv = player.GetInventory();
         int currentRows = inv.GetHeight();
         int currentSlots = currentRows * inv.GetWidth();
@@ -821,6 +827,12 @@ public class PebbleGUI : MonoBehaviour
 
     private void DrawRareCuriosTab(Rect r, Player player)
     {
+        if (!PebbleSettings.RareCuriosEnabled.Value)
+        {
+            GUI.Label(r, "Rare Curios are turned off in the Pebble config.");
+            return;
+        }
+
         DrawCard(r, "✦ RARE CURIOS & BOSS OFFERINGS ✦", "Hard-to-Farm Items & Catalysts");
 
         Rect scrollRect = new Rect(r.x + 8f, r.y + 36f, r.width - 16f, r.height - 44f);
@@ -829,15 +841,15 @@ public class PebbleGUI : MonoBehaviour
         float entryH = 46f;
         // Each row takes its height plus a 6 px gap. Example: 21 curios give a 1,092 px scroll
         // view.
-        float viewHeight = s_rareCurios.Count * (entryH + 6f);
+        float viewHeight = PebblePricing.Data.RareCurios.Count * (entryH + 6f);
         Rect viewRect = new Rect(0f, 0f, scrollRect.width - 16f, viewHeight);
 
         m_curiosScroll = GUI.BeginScrollView(scrollRect, m_curiosScroll, viewRect);
         float curY = 0f;
 
-        for (int i = 0; i < s_rareCurios.Count; i++)
+        for (int i = 0; i < PebblePricing.Data.RareCurios.Count; i++)
         {
-            ShopEntry entry = s_rareCurios[i];
+            var entry = PebblePricing.Data.RareCurios[i];
             Rect eRect = new Rect(0f, curY, viewRect.width, entryH);
             DrawBox(eRect, ColCardBg, ColCardBorder, 1f);
 
@@ -875,6 +887,12 @@ public class PebbleGUI : MonoBehaviour
 
     private void DrawSellTab(Rect r, Player player)
     {
+        if (!PebbleSettings.SellTabEnabled.Value)
+        {
+            GUI.Label(r, "Sales are turned off in the Pebble config.");
+            return;
+        }
+
         if (player == null || player.GetInventory() == null)
         {
             return;
@@ -935,12 +953,12 @@ public class PebbleGUI : MonoBehaviour
 
         Rect catalogueRect = new Rect(barterCard.x + 8f, searchBar.yMax + 6f, barterCard.width - 16f, barterCard.height - (searchBar.yMax - barterCard.y) - 10f);
 
-        List<BarterOption> availableBarters = new List<BarterOption>();
+        List<Pebble.BarterOption> availableBarters = new List<Pebble.BarterOption>();
         // The search is a trimmed, invariant lower-case substring match against the display name,
         // the category or the prefab name. An empty filter matches everything.
         string filterLower = (m_sellSearchFilter ?? "").Trim().ToLowerInvariant();
 
-        foreach (BarterOption opt in s_barterOptions)
+        foreach (Pebble.BarterOption opt in PebblePricing.Data.Barter)
         {
             int count = inv.CountItems(PebbleBank.GetSharedName(opt.Prefab));
             // The pocket filter removes only rows with a count of zero. Partial bundles stay
@@ -1003,7 +1021,7 @@ public class PebbleGUI : MonoBehaviour
 
         for (int i = 0; i < availableBarters.Count; i++)
         {
-            BarterOption opt = availableBarters[i];
+            var opt = availableBarters[i];
             Rect eRect = new Rect(0f, curY, viewRect.width, listEntryH);
             DrawBox(eRect, ColCardBg, ColCardBorder, 1f);
 
@@ -1455,21 +1473,27 @@ public class PebbleGUI : MonoBehaviour
 
     private void DrawPotionsTab(Rect r, Player player)
     {
+        if (!PebbleSettings.PotionsEnabled.Value)
+        {
+            GUI.Label(r, "Potions are turned off in the Pebble config.");
+            return;
+        }
+
         DrawCard(r, "✦ ALCHEMICAL MEADS & DRAUGHTS ✦", "Pebble's Hearth Brews");
 
         Rect scrollRect = new Rect(r.x + 8f, r.y + 36f, r.width - 16f, r.height - 44f);
         long availableFunds = PebbleBank.GetAvailableFunds(player);
 
         float entryH = 44f;
-        float viewHeight = s_potions.Count * (entryH + 6f);
+        float viewHeight = PebblePricing.Data.Potions.Count * (entryH + 6f);
         Rect viewRect = new Rect(0f, 0f, scrollRect.width - 16f, viewHeight);
 
         m_potionsScroll = GUI.BeginScrollView(scrollRect, m_potionsScroll, viewRect);
         float curY = 0f;
 
-        for (int i = 0; i < s_potions.Count; i++)
+        for (int i = 0; i < PebblePricing.Data.Potions.Count; i++)
         {
-            ShopEntry entry = s_potions[i];
+            var entry = PebblePricing.Data.Potions[i];
             Rect eRect = new Rect(0f, curY, viewRect.width, entryH);
             DrawBox(eRect, ColCardBg, ColCardBorder, 1f);
 
@@ -1505,21 +1529,27 @@ public class PebbleGUI : MonoBehaviour
 
     private void DrawProvisionsTab(Rect r, Player player)
     {
+        if (!PebbleSettings.ProvisionsEnabled.Value)
+        {
+            GUI.Label(r, "Provisions are turned off in the Pebble config.");
+            return;
+        }
+
         DrawCard(r, "✦ EXPEDITION PROVISIONS & TACKLE ✦", "Nautical & Survival Supplies");
 
         Rect scrollRect = new Rect(r.x + 8f, r.y + 36f, r.width - 16f, r.height - 44f);
         long availableFunds = PebbleBank.GetAvailableFunds(player);
 
         float entryH = 44f;
-        float viewHeight = s_provisions.Count * (entryH + 6f);
+        float viewHeight = PebblePricing.Data.Provisions.Count * (entryH + 6f);
         Rect viewRect = new Rect(0f, 0f, scrollRect.width - 16f, viewHeight);
 
         m_provisionsScroll = GUI.BeginScrollView(scrollRect, m_provisionsScroll, viewRect);
         float curY = 0f;
 
-        for (int i = 0; i < s_provisions.Count; i++)
+        for (int i = 0; i < PebblePricing.Data.Provisions.Count; i++)
         {
-            ShopEntry entry = s_provisions[i];
+            var entry = PebblePricing.Data.Provisions[i];
             Rect eRect = new Rect(0f, curY, viewRect.width, entryH);
             DrawBox(eRect, ColCardBg, ColCardBorder, 1f);
 
