@@ -1,6 +1,7 @@
 // Host example: does the part of the loader and the game for Pebble, and no more. It sets the
-// loader's folders, adds Jotunn and the Pebble plug-in to one manager object, loads the game's
-// prefabs, starts the world as server, spawns the local player and runs frames until stopped.
+// loader's folders, adds Jotunn, the ELVOTIA Hub and the Pebble plug-in to one manager object,
+// loads the game's prefabs, starts the world as server, spawns the local player and runs frames
+// until stopped.
 using System;
 using System.IO;
 using System.Threading;
@@ -17,6 +18,7 @@ Directory.CreateDirectory(Paths.PluginPath);
 var manager = new GameObject("BepInEx_Manager");
 UnityEngine.Object.DontDestroyOnLoad(manager);
 manager.AddComponent<Jotunn.Main>();
+manager.AddComponent<ELVOTIAHub.HallPlugin>();
 manager.AddComponent<PebblePlugin>();
 
 GameHost.LoadPrefabs();
