@@ -205,7 +205,7 @@ namespace Pebble.Tests
             Window.Give("Ruby", 2);
             Window.Give("Amber", 3);
             PebbleHost.Step();
-            Window.Click("💰 SELL ALL TREASURES (+55g)");
+            Window.Click("💰 Sell Gems (+55g)");
             Assert.Equal(70, Window.Count("Coins"));
             Assert.Equal(0, Window.Count("Ruby") + Window.Count("Amber"));
 
