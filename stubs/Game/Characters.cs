@@ -57,7 +57,6 @@ public class Character : MonoBehaviour
     protected readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
 
     public virtual bool IsDead() => m_dead;
-    public void SetDead(bool dead) => m_dead = dead;
     public string GetHoverName() => m_name;
 
     public List<StatusEffect> GetStatusEffects() => m_statusEffects;
@@ -103,8 +102,6 @@ public class Humanoid : Character
 
     public Inventory GetInventory() => m_inventory;
 
-    public bool IsItemEquipped(ItemDrop.ItemData item) => item != null && item.m_equipped && m_equipEffects.ContainsKey(item);
-
     /// <summary>Equips an item held in the inventory, replacing any equipped item of the same type, and starts its equip effect.</summary>
     public bool EquipItem(ItemDrop.ItemData item)
     {
@@ -127,11 +124,6 @@ public class Humanoid : Character
             m_equipEffects.Remove(item);
             RemoveStatusEffect(se);
         }
-    }
-
-    public void UnequipAllItems()
-    {
-        foreach (ItemDrop.ItemData item in new List<ItemDrop.ItemData>(m_equipEffects.Keys)) UnequipItem(item);
     }
 
     private void OnInventoryChanged()
@@ -166,16 +158,12 @@ public class Player : Humanoid
 
     public bool IsRecipeKnown(string name) => m_knownRecipes.Contains(name);
 
-    public IReadOnlyCollection<string> GetKnownRecipes() => m_knownRecipes;
-
     private void AddKnownPiece(Piece piece)
     {
         if (piece != null) m_knownRecipes.Add(piece.m_name);
     }
 
-    /// <summary>The known pieces of the Hammer's table, as last refreshed.</summary>
-    public List<Piece> GetBuildPieces() => m_buildPieces;
-
+    /// <summary>Refreshes the known pieces of the Hammer's table.</summary>
     private void UpdateAvailablePiecesList()
     {
         m_buildPieces.Clear();
@@ -193,17 +181,6 @@ public class Player : Humanoid
     public void SetSelectedPiece(UnityEngine.Object piece)
     {
         m_selectedPiece = piece is Piece p ? p.gameObject : piece as GameObject;
-    }
-
-    public GameObject GetSelectedPiece() => m_selectedPiece;
-
-    /// <summary>Builds the selected piece where the ghost stands. Returns the new object, or null with nothing selected.</summary>
-    public GameObject PlaceSelectedPiece()
-    {
-        if (m_selectedPiece == null) return null;
-        GameObject placed = UnityEngine.Object.Instantiate(m_selectedPiece, GetPlacementPoint(), transform.rotation);
-        if (!placed.activeSelf) placed.SetActive(true);
-        return placed;
     }
 
     public float GetMaxCarryWeight()
@@ -274,9 +251,7 @@ public class Player : Humanoid
 
 public class PlayerController : MonoBehaviour
 {
-    /// <summary>False while an inventory-like window holds the input.</summary>
-    public bool TakeInput() => !InInventoryEtc();
-
+    /// <summary>True while an inventory-like window holds the input.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool InInventoryEtc() => InventoryGui.IsVisible();
 }

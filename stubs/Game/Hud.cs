@@ -52,8 +52,6 @@ public class Chat : MonoBehaviour
 
     public NpcText GetNpcTextInfo(GameObject talker) =>
         talker != null && m_npcTexts.TryGetValue(talker, out NpcText t) ? t : null;
-
-    public void ClearNpcText(GameObject talker) { if (talker != null) m_npcTexts.Remove(talker); }
 }
 
 public class MessageHud : MonoBehaviour

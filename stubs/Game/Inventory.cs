@@ -27,8 +27,6 @@ public class Inventory
     /// <summary>The live list.</summary>
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
 
-    public int NrOfItems() => m_inventory.Count;
-
     public int GetEmptySlots() => Math.Max(0, m_width * m_height - CountOccupiedSlots());
 
     public float GetTotalWeight()
@@ -51,8 +49,6 @@ public class Inventory
             if (item.m_gridPos.x == x && item.m_gridPos.y == y) return item;
         return null;
     }
-
-    public bool HaveItem(string name) => GetItem(name) != null;
 
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
 

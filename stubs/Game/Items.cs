@@ -98,9 +98,6 @@ public class ItemDrop : MonoBehaviour
 
         public float GetWeight() => m_shared.m_weight * m_stack;
 
-        public Sprite GetIcon() => m_shared.m_icons != null && m_shared.m_icons.Length > 0
-            ? m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)] : null;
-
         public bool IsEquipable()
         {
             switch (m_shared.m_itemType)

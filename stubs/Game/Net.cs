@@ -8,16 +8,13 @@ public class ZNet : MonoBehaviour
     public static ZNet instance;
 
     public long m_uid = 1001L;
-    public string m_worldName = "StandInWorld";
     public bool m_isServer = true;
 
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
 
     public bool IsServer() => m_isServer;
-    public bool IsDedicated() => false;
     public long GetUID() => m_uid;
-    public string GetWorldName() => m_worldName;
 }
 
 public class ZRoutedRpc
@@ -46,8 +43,6 @@ public class ZRoutedRpc
     }
 
     public long GetServerPeerID() => m_serverPeerID;
-
-    public bool IsRegistered(string name) => m_functions.ContainsKey(name);
 
     public void Register(string name, Action<long> f) => m_functions[name] = (s, a) => f(s);
     public void Register<T>(string name, Action<long, T> f) => m_functions[name] = (s, a) => f(s, Arg<T>(a, 0));
@@ -90,8 +85,6 @@ public class ZDO
     private bool m_valid = true;
 
     public bool IsValid() => m_valid;
-    public long GetOwner() => m_owner;
-    public void SetOwner(long owner) => m_owner = owner;
     public bool IsOwner() => m_man != null && m_owner == m_man.GetSessionID();
 
     public Vector3 GetPosition()
@@ -134,7 +127,6 @@ public class ZDOMan
     public ZDOMan(long sessionID) { m_sessionID = sessionID; }
 
     public long GetSessionID() => m_sessionID;
-    public int NrOfObjects() => m_objects.Count;
     public List<ZDO> GetAllZDOs() => new List<ZDO>(m_objects);
 
     public ZDO GetZDO(long uid)
@@ -223,7 +215,6 @@ public class ZNetView : MonoBehaviour
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public ZDO GetZDO() => m_zdo;
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
-    public int GetPrefabHash() => GetPrefabName(gameObject).GetStableHashCode();
     internal void ResetZDO() => m_zdo = null;
 }
 

@@ -17,8 +17,6 @@ public class Piece : MonoBehaviour
         public int m_amount = 1;
         public int m_amountPerLevel = 1;
         public bool m_recover = true;
-
-        public int GetAmount(int quality) => quality <= 1 ? m_amount : (quality - 1) * m_amountPerLevel;
     }
 
     public string m_name = "";
@@ -45,7 +43,6 @@ public class WearNTear : MonoBehaviour
 public class CraftingStation : MonoBehaviour
 {
     public string m_name = "";
-    public float m_rangeBuild = 20f;
     public GameObject m_areaMarker;
     public GameObject m_inUseObject;
     public GameObject m_haveFireObject;
@@ -55,7 +52,6 @@ public class CraftingStation : MonoBehaviour
 public class CircleProjector : MonoBehaviour
 {
     public float m_radius = 5f;
-    public int m_nrOfSegments = 32;
 }
 
 public class EffectArea : MonoBehaviour

@@ -127,8 +127,6 @@ namespace Jotunn.Managers
         private readonly List<CustomPiece> m_pieces = new List<CustomPiece>();
         private readonly Dictionary<string, Piece.PieceCategory> m_categories = new Dictionary<string, Piece.PieceCategory>();
 
-        public IReadOnlyList<CustomPiece> Pieces => m_pieces;
-
         /// <summary>
         /// Registers the piece in ZNetScene when it exists, and in its piece table once that exists
         /// (now, when the prefabs load, or on a later call). False when invalid or the name is taken.

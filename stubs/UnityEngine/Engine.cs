@@ -30,9 +30,6 @@ public static class Engine
         }
     }
 
-    // Screen position of the mouse in pixels, from the bottom left (Input.mousePosition).
-    public static Vector2 MousePosition { get => Input.mousePosition; set => Input.mousePosition = value; }
-
     // The key reads as held and pressed during the next Step only.
     public static void PressKey(KeyCode key) => Input.Queue(key);
 

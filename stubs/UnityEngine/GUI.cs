@@ -274,14 +274,6 @@ public class GUIStyle
         }
         return lines * LineHeight;
     }
-
-    public Vector2 CalcSize(GUIContent content)
-    {
-        string[] lines = Visible(content).Split('\n');
-        int longest = 0;
-        foreach (string line in lines) longest = Math.Max(longest, line.Length);
-        return new Vector2(longest * CharWidth, lines.Length * LineHeight);
-    }
 }
 
 public class GUIContent

@@ -157,5 +157,4 @@ public class MonoBehaviour : Behaviour
     public Coroutine StartCoroutine(IEnumerator routine) => Coroutines.Start(this, routine);
     public void StopCoroutine(Coroutine routine) => Coroutines.Stop(routine);
     public void StopCoroutine(IEnumerator routine) => Coroutines.Stop(this, routine);
-    public void StopAllCoroutines() => Coroutines.StopAll(this);
 }

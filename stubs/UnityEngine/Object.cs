@@ -39,7 +39,6 @@ public class Object
     internal virtual void SetName(string value) => m_name = value ?? "";
 
     public HideFlags hideFlags { get; set; }
-    public int GetInstanceID() => m_id;
 
     // A destroyed object compares equal to null and tests false, as in the engine.
     static bool IsNull(Object o) => o is null || o.m_destroyed;

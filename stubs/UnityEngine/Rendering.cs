@@ -21,20 +21,9 @@ public sealed class Mesh : Object
     public Vector2[] uv { get => (Vector2[])m_UV.Clone(); set => m_UV = Copy(value); }
     public BoneWeight[] boneWeights { get => (BoneWeight[])m_BoneWeights.Clone(); set => m_BoneWeights = Copy(value); }
     public Matrix4x4[] bindposes { get => (Matrix4x4[])m_Bindposes.Clone(); set => m_Bindposes = Copy(value); }
-    public int vertexCount => m_Vertices.Length;
     public Bounds bounds { get => m_Bounds; set => m_Bounds = value; }
 
     static T[] Copy<T>(T[] a) => a != null ? (T[])a.Clone() : new T[0];
-
-    public int subMeshCount
-    {
-        get => m_SubMeshes.Count;
-        set
-        {
-            while (m_SubMeshes.Count > Math.Max(value, 0)) m_SubMeshes.RemoveAt(m_SubMeshes.Count - 1);
-            while (m_SubMeshes.Count < value) m_SubMeshes.Add(new int[0]);
-        }
-    }
 
     // All submeshes one after the other; setting it leaves a single submesh.
     public int[] triangles
@@ -51,25 +40,6 @@ public sealed class Mesh : Object
             m_SubMeshes = new List<int[]> { (int[])value.Clone() };
             RecalculateBounds();
         }
-    }
-
-    public void SetTriangles(int[] triangles, int submesh, bool calculateBounds = true)
-    {
-        if (submesh < 0 || submesh >= m_SubMeshes.Count)
-        {
-            Debug.LogError("Failed setting triangles. Submesh index is out of bounds.");
-            return;
-        }
-        if (!Valid(triangles)) return;
-        m_SubMeshes[submesh] = (int[])triangles.Clone();
-        if (calculateBounds) RecalculateBounds();
-    }
-
-    public int[] GetTriangles(int submesh)
-    {
-        if (submesh >= 0 && submesh < m_SubMeshes.Count) return (int[])m_SubMeshes[submesh].Clone();
-        Debug.LogError("Failed getting triangles. Submesh index is out of bounds.");
-        return new int[0];
     }
 
     bool Valid(int[] triangles)
@@ -133,7 +103,6 @@ public class Material : Object
     {
         this.shader = shader;
         m_colors["_Color"] = Color.white;
-        m_textures["_MainTex"] = null;
     }
 
     public Material(Material source)
@@ -149,13 +118,11 @@ public class Material : Object
 
     public Shader shader { get; set; }
     public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-    public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
 
     public void SetColor(string name, Color value) => m_colors[name] = value;
     public Color GetColor(string name) => m_colors.TryGetValue(name, out Color c) ? c : default;
     public void SetTexture(string name, Texture value) => m_textures[name] = value;
     public Texture GetTexture(string name) => m_textures.TryGetValue(name, out Texture t) ? t : null;
-    public bool HasProperty(string name) => m_colors.ContainsKey(name) || m_textures.ContainsKey(name);
 }
 
 public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, DXT1 = 10, DXT5 = 12, BGRA32 = 14 }
@@ -171,8 +138,6 @@ public class Texture : Object
 // The pixels live in memory only; Apply has no graphics card to upload them to.
 public sealed class Texture2D : Texture
 {
-    static Texture2D s_white;
-
     [SerializeField] Color[] m_Pixels = new Color[0];
     [SerializeField] TextureFormat m_Format;
 
@@ -191,26 +156,11 @@ public sealed class Texture2D : Texture
 
     public TextureFormat format => m_Format;
 
-    public static Texture2D whiteTexture
-    {
-        get
-        {
-            if (s_white == null)
-            {
-                s_white = new Texture2D(4, 4) { name = "UnityWhite", hideFlags = HideFlags.HideAndDontSave };
-                s_white.SetPixels(Array.ConvertAll(s_white.m_Pixels, _ => Color.white));
-            }
-            return s_white;
-        }
-    }
-
-    // Coordinates outside the texture are ignored when setting and clamped when reading.
+    // Coordinates outside the texture are ignored.
     public void SetPixel(int x, int y, Color color)
     {
         if (x >= 0 && y >= 0 && x < m_Width && y < m_Height) m_Pixels[y * m_Width + x] = color;
     }
-
-    public Color GetPixel(int x, int y) => m_Pixels[Mathf.Clamp(y, 0, m_Height - 1) * m_Width + Mathf.Clamp(x, 0, m_Width - 1)];
 
     public void SetPixels(Color[] colors)
     {
@@ -218,7 +168,6 @@ public sealed class Texture2D : Texture
         Array.Copy(colors, m_Pixels, colors.Length);
     }
 
-    public Color[] GetPixels() => (Color[])m_Pixels.Clone();
     public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
 }
 

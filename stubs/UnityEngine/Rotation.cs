@@ -94,12 +94,6 @@ public struct Quaternion
         return n < 1e-12f ? identity : new Quaternion(-q.x / n, -q.y / n, -q.z / n, q.w / n);
     }
 
-    public static float Angle(Quaternion a, Quaternion b)
-    {
-        float d = MathF.Min(MathF.Abs(Dot(a.normalized, b.normalized)), 1f);
-        return d > 1f - 1e-6f ? 0f : MathF.Acos(d) * 2f * Mathf.Rad2Deg;
-    }
-
     // Both blend along the shorter way round; t is clamped to 0..1.
     public static Quaternion Lerp(Quaternion a, Quaternion b, float t)
     {
@@ -177,8 +171,6 @@ public struct Matrix4x4
     }
 
     public Vector4 GetColumn(int i) => new Vector4(this[0, i], this[1, i], this[2, i], this[3, i]);
-    public Vector4 GetRow(int i) => new Vector4(this[i, 0], this[i, 1], this[i, 2], this[i, 3]);
-    public void SetColumn(int i, Vector4 c) { this[0, i] = c.x; this[1, i] = c.y; this[2, i] = c.z; this[3, i] = c.w; }
 
     public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
     {
@@ -195,21 +187,10 @@ public struct Matrix4x4
         m.m20 * v.x + m.m21 * v.y + m.m22 * v.z + m.m23 * v.w,
         m.m30 * v.x + m.m31 * v.y + m.m32 * v.z + m.m33 * v.w);
 
-    public Vector3 MultiplyPoint(Vector3 p)
-    {
-        Vector4 r = this * new Vector4(p.x, p.y, p.z, 1f);
-        return r.w != 0f ? new Vector3(r.x / r.w, r.y / r.w, r.z / r.w) : new Vector3(r.x, r.y, r.z);
-    }
-
     public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
         m00 * p.x + m01 * p.y + m02 * p.z + m03,
         m10 * p.x + m11 * p.y + m12 * p.z + m13,
         m20 * p.x + m21 * p.y + m22 * p.z + m23);
-
-    public Vector3 MultiplyVector(Vector3 v) => new Vector3(
-        m00 * v.x + m01 * v.y + m02 * v.z,
-        m10 * v.x + m11 * v.y + m12 * v.z,
-        m20 * v.x + m21 * v.y + m22 * v.z);
 
     public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
     {
@@ -239,7 +220,6 @@ public struct Matrix4x4
     // System.Numerics reads the same 16 floats as the transpose, whose inverse is the
     // transpose of the inverse, so the round trip gives the inverse. A singular matrix gives zero.
     public Matrix4x4 inverse => System.Numerics.Matrix4x4.Invert(Numerics(this), out var inv) ? Unsafe.As<System.Numerics.Matrix4x4, Matrix4x4>(ref inv) : zero;
-    public float determinant => Numerics(this).GetDeterminant();
     static System.Numerics.Matrix4x4 Numerics(Matrix4x4 m) => Unsafe.As<Matrix4x4, System.Numerics.Matrix4x4>(ref m);
 
     public Vector3 lossyScale => new Vector3(((Vector3)GetColumn(0)).magnitude, ((Vector3)GetColumn(1)).magnitude, ((Vector3)GetColumn(2)).magnitude);

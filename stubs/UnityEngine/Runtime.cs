@@ -2,7 +2,6 @@
 // Application. The clock and the keys are driven by Engine.Step and Engine.PressKey.
 using System;
 using System.Collections.Generic;
-using System.IO;
 
 namespace UnityEngine;
 
@@ -47,7 +46,6 @@ public static class Input
 
     public static Vector3 mousePosition { get; internal set; }
     public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
-    public static bool GetKey(KeyCode key) => s_down.Contains(key);
 
     internal static void Queue(KeyCode key) { lock (s_queued) s_queued.Add(key); }
 
@@ -120,7 +118,4 @@ public static class Debug
 public static class Application
 {
     public static bool isPlaying => true;
-
-    // A host may point this elsewhere; by default a folder under the system's temp folder.
-    public static string persistentDataPath { get; set; } = Path.Combine(Path.GetTempPath(), "engine-persistent-data");
 }

@@ -26,8 +26,6 @@ public class Transform : Component, IEnumerable
         }
     }
 
-    public int childCount => m_children.Count;
-    public Transform GetChild(int index) => index >= 0 && index < m_children.Count ? m_children[index] : throw new UnityException("Transform child out of bounds");
     public IEnumerator GetEnumerator() => m_children.ToArray().GetEnumerator();
 
     // "a/b/c": each part names a direct child of the one before.
@@ -122,14 +120,7 @@ public class Transform : Component, IEnumerable
         }
     }
 
-    public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
-
     // A zero scale axis divides to zero.
     static Vector3 Divide(Vector3 a, Vector3 b) =>
         new Vector3(b.x != 0f ? a.x / b.x : 0f, b.y != 0f ? a.y / b.y : 0f, b.z != 0f ? a.z / b.z : 0f);
-}
-
-public class UnityException : System.Exception
-{
-    public UnityException(string message) : base(message) { }
 }

@@ -17,8 +17,6 @@ public struct Color
     public static Color green => new Color(0f, 1f, 0f, 1f);
     public static Color blue => new Color(0f, 0f, 1f, 1f);
     public static Color yellow => new Color(1f, 0.92156863f, 0.015686275f, 1f);
-    public static Color cyan => new Color(0f, 1f, 1f, 1f);
-    public static Color magenta => new Color(1f, 0f, 1f, 1f);
     public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1f);
     public static Color grey => gray;
     public static Color clear => new Color(0f, 0f, 0f, 0f);
@@ -48,8 +46,6 @@ public struct Rect
     public static Rect zero => new Rect(0f, 0f, 0f, 0f);
 
     // Setting one edge keeps the opposite edge where it is.
-    public float xMin { get => x; set { float max = xMax; x = value; width = max - value; } }
-    public float yMin { get => y; set { float max = yMax; y = value; height = max - value; } }
     public float xMax { get => x + width; set => width = value - x; }
     public float yMax { get => y + height; set => height = value - y; }
     public Vector2 position => new Vector2(x, y);
