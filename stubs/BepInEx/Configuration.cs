@@ -69,14 +69,10 @@ namespace BepInEx.Configuration
     {
         private T m_value;
 
-        public event EventHandler SettingChanged;
-
         internal ConfigEntry(ConfigFile file, ConfigDefinition def, T defaultValue, string description)
             : base(file, def, typeof(T), defaultValue, description) => m_value = defaultValue;
 
-        public new T DefaultValue => (T)base.DefaultValue;
-
-        /// <summary>Setting a different value raises SettingChanged and saves the file.</summary>
+        /// <summary>Setting a different value saves the file.</summary>
         public T Value
         {
             get => m_value;
@@ -84,7 +80,6 @@ namespace BepInEx.Configuration
             {
                 if (EqualityComparer<T>.Default.Equals(m_value, value)) return;
                 m_value = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 ConfigFile.OnEntryChanged(this);
             }
         }
@@ -103,7 +98,6 @@ namespace BepInEx.Configuration
         public BepInPlugin OwnerMetadata { get; }
         /// <summary>When true (the default) a changed value saves the file at once.</summary>
         public bool SaveOnConfigSet { get; set; } = true;
-        public event Action<ConfigEntryBase> SettingChanged;
 
         public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
 
@@ -114,8 +108,6 @@ namespace BepInEx.Configuration
             if (File.Exists(ConfigFilePath)) Reload();
             else if (saveOnInit) Save();
         }
-
-        public ConfigEntryBase[] Entries { get { lock (m_lock) return m_entries.Values.ToArray(); } }
 
         /// <summary>
         /// The entry for section/key: holding the file's value when it has one that parses, else the
@@ -187,7 +179,6 @@ namespace BepInEx.Configuration
 
         internal void OnEntryChanged(ConfigEntryBase entry)
         {
-            SettingChanged?.Invoke(entry);
             if (SaveOnConfigSet && !m_loading) Save();
         }
 

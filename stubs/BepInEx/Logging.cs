@@ -27,9 +27,6 @@ namespace BepInEx.Logging
         private static readonly object s_lock = new object();
         private static readonly List<string> s_lines = new List<string>();
 
-        /// <summary>Raised for every line written: level, source name, text.</summary>
-        public static event Action<LogLevel, string, string> LogWritten;
-
         /// <summary>A copy of the formatted lines written so far (oldest first).</summary>
         public static IReadOnlyList<string> Lines
         {
@@ -59,14 +56,10 @@ namespace BepInEx.Logging
                 if (s_lines.Count > MaxKeptLines) s_lines.RemoveRange(0, s_lines.Count - MaxKeptLines);
                 Console.Out.WriteLine(line);
             }
-            LogWritten?.Invoke(level, SourceName, text);
         }
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }

@@ -3,7 +3,6 @@
 // from what the plug-in calls; it is not the real loader.
 using System;
 using System.IO;
-using System.Linq;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 
@@ -42,8 +41,6 @@ namespace BepInEx
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; internal set; }
-        public BepInDependency[] Dependencies { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
     }
 
     /// <summary>Base class of a plug-in. Config and Logger are made on first use, so Awake can use them.</summary>
@@ -57,9 +54,7 @@ namespace BepInEx
         public PluginInfo Info => m_info ?? (m_info = new PluginInfo
         {
             Metadata = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin))
-                       ?? new BepInPlugin(GetType().FullName, GetType().Name, "0.0.0"),
-            Dependencies = Attribute.GetCustomAttributes(GetType(), typeof(BepInDependency)).Cast<BepInDependency>().ToArray(),
-            Instance = this
+                       ?? new BepInPlugin(GetType().FullName, GetType().Name, "0.0.0")
         });
 
         /// <summary>The plug-in's settings in Paths.ConfigPath/&lt;GUID&gt;.cfg.</summary>

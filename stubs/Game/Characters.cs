@@ -57,7 +57,6 @@ public class Character : MonoBehaviour
     protected readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
 
     public virtual bool IsDead() => m_dead;
-    public string GetHoverName() => m_name;
 
     public List<StatusEffect> GetStatusEffects() => m_statusEffects;
 
@@ -92,7 +91,7 @@ public class Character : MonoBehaviour
 
 public class Humanoid : Character
 {
-    protected Inventory m_inventory = new Inventory("Inventory", 8, 4);
+    protected Inventory m_inventory = new Inventory(8, 4);
     private readonly Dictionary<ItemDrop.ItemData, StatusEffect> m_equipEffects = new Dictionary<ItemDrop.ItemData, StatusEffect>();
 
     protected virtual void Awake()

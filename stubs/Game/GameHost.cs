@@ -16,7 +16,6 @@ public static class GameHost
     private static long s_nextPlayerID = 1;
 
     /// <summary>The inactive holder every prefab lives under.</summary>
-    public static GameObject PrefabHolder => s_holder;
 
     public static void LoadPrefabs()
     {

@@ -5,7 +5,6 @@ using UnityEngine;
 
 public class Inventory
 {
-    private string m_name;
     private int m_width;
     private int m_height;
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
@@ -13,14 +12,12 @@ public class Inventory
     /// <summary>Raised after every change to the contents.</summary>
     public Action m_onChanged;
 
-    public Inventory(string name, int width, int height)
+    public Inventory(int width, int height)
     {
-        m_name = name;
         m_width = width;
         m_height = height;
     }
 
-    public string GetName() => m_name;
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
 
@@ -69,14 +66,7 @@ public class Inventory
         ItemDrop.ItemData template = drop.m_itemData.Clone();
         template.m_dropPrefab = prefab;
         template.m_equipped = false;
-        return AddStacks(template, amount, null);
-    }
-
-    /// <summary>Adds the whole item, topping up matching stacks first; the item itself takes a free slot for the rest.</summary>
-    public bool AddItem(ItemDrop.ItemData item)
-    {
-        if (item == null || item.m_stack <= 0 || m_inventory.Contains(item)) return false;
-        return AddStacks(item, item.m_stack, item);
+        return AddStacks(template, amount);
     }
 
     /// <summary>Adds by prefab name through ObjectDB. Returns the last stack written, or null when unknown or full.</summary>
@@ -93,7 +83,7 @@ public class Inventory
         template.m_crafterID = crafterID;
         template.m_crafterName = crafterName ?? "";
         ItemDrop.ItemData last = null;
-        return AddStacks(template, stack, null, x => last = x) ? last : null;
+        return AddStacks(template, stack, x => last = x) ? last : null;
     }
 
     /// <summary>Removes up to amount of items with that shared name, smallest stacks first.</summary>
@@ -128,13 +118,7 @@ public class Inventory
         return true;
     }
 
-    public void RemoveAll()
-    {
-        m_inventory.Clear();
-        Changed();
-    }
-
-    private bool AddStacks(ItemDrop.ItemData template, int amount, ItemDrop.ItemData own, Action<ItemDrop.ItemData> written = null)
+    private bool AddStacks(ItemDrop.ItemData template, int amount, Action<ItemDrop.ItemData> written = null)
     {
         int maxStack = Math.Max(1, template.m_shared.m_maxStackSize);
         int room = GetEmptySlots() * maxStack;
@@ -154,8 +138,7 @@ public class Inventory
         }
         while (amount > 0)
         {
-            ItemDrop.ItemData stack = own ?? template.Clone();
-            own = null;
+            ItemDrop.ItemData stack = template.Clone();
             stack.m_stack = Math.Min(maxStack, amount);
             stack.m_gridPos = FindEmptySlot();
             amount -= stack.m_stack;

@@ -120,8 +120,6 @@ public struct Vector2i : IEquatable<Vector2i>
     public bool Equals(Vector2i o) => x == o.x && y == o.y;
     public override bool Equals(object o) => o is Vector2i v && Equals(v);
     public override int GetHashCode() => x * 7919 + y;
-    public static bool operator ==(Vector2i a, Vector2i b) => a.Equals(b);
-    public static bool operator !=(Vector2i a, Vector2i b) => !a.Equals(b);
     public override string ToString() => $"({x}, {y})";
 }
 

@@ -31,7 +31,6 @@ public class ZRoutedRpc
     public static ZRoutedRpc instance;
 
     public long m_id;
-    public long m_serverPeerID;
     /// <summary>Every InvokeRoutedRPC call, in order.</summary>
     public readonly List<RoutedCall> m_calls = new List<RoutedCall>();
     private readonly Dictionary<string, Action<long, object[]>> m_functions = new Dictionary<string, Action<long, object[]>>();
@@ -39,18 +38,12 @@ public class ZRoutedRpc
     public ZRoutedRpc(long id)
     {
         m_id = id;
-        m_serverPeerID = id;
     }
-
-    public long GetServerPeerID() => m_serverPeerID;
 
     public void Register(string name, Action<long> f) => m_functions[name] = (s, a) => f(s);
     public void Register<T>(string name, Action<long, T> f) => m_functions[name] = (s, a) => f(s, Arg<T>(a, 0));
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name] = (s, a) => f(s, Arg<T>(a, 0), Arg<U>(a, 1));
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name] = (s, a) => f(s, Arg<T>(a, 0), Arg<U>(a, 1), Arg<V>(a, 2));
-
-    /// <summary>Sends to the server peer.</summary>
-    public void InvokeRoutedRPC(string name, params object[] args) => InvokeRoutedRPC(GetServerPeerID(), name, args);
 
     /// <summary>Target 0 reaches everybody, this peer included; a call to this peer runs its handler at once.</summary>
     public void InvokeRoutedRPC(long target, string name, params object[] args)
@@ -128,12 +121,6 @@ public class ZDOMan
 
     public long GetSessionID() => m_sessionID;
     public List<ZDO> GetAllZDOs() => new List<ZDO>(m_objects);
-
-    public ZDO GetZDO(long uid)
-    {
-        foreach (ZDO zdo in m_objects) if (zdo.m_uid == uid) return zdo;
-        return null;
-    }
 
     public ZDO CreateNewZDO(Vector3 position, int prefabHash)
     {
@@ -214,7 +201,6 @@ public class ZNetView : MonoBehaviour
 
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public ZDO GetZDO() => m_zdo;
-    public bool IsOwner() => IsValid() && m_zdo.IsOwner();
     internal void ResetZDO() => m_zdo = null;
 }
 

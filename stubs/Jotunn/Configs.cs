@@ -35,8 +35,6 @@ namespace Jotunn.Configs
         public string Name { get; set; }
         public string Description { get; set; }
         public bool Enabled { get; set; } = true;
-        /// <summary>Kept for completeness; the stand-in makes no recipes, so nothing reads it.</summary>
-        public int Amount { get; set; } = 1;
     }
 
     /// <summary>One material a piece costs: the item's prefab name and how many.</summary>

@@ -42,11 +42,7 @@ namespace Jotunn
     {
         public static ManualLogSource Source { get; } = new ManualLogSource("Jotunn");
 
-        public static void LogFatal(object data) => Source.LogFatal(data);
         public static void LogError(object data) => Source.LogError(data);
         public static void LogWarning(object data) => Source.LogWarning(data);
-        public static void LogMessage(object data) => Source.LogMessage(data);
-        public static void LogInfo(object data) => Source.LogInfo(data);
-        public static void LogDebug(object data) => Source.LogDebug(data);
     }
 }

@@ -228,8 +228,6 @@ namespace Jotunn.Managers
 
         private readonly List<CustomItem> m_items = new List<CustomItem>();
 
-        public IReadOnlyList<CustomItem> Items => m_items;
-
         /// <summary>
         /// Registers the item in ObjectDB and ZNetScene, at once when they exist, else when the
         /// prefabs load. False when invalid or the name is taken.

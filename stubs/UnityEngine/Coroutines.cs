@@ -166,14 +166,6 @@ internal static class Coroutines
         else Finish(c);
     }
 
-    internal static void Stop(MonoBehaviour owner, IEnumerator routine)
-    {
-        foreach (Coroutine c in s_running.ToArray())
-        {
-            if (ReferenceEquals(c.m_owner, owner) && ReferenceEquals(c.m_routine, routine)) Stop(c);
-        }
-    }
-
     internal static void StopAll(MonoBehaviour owner)
     {
         foreach (Coroutine c in s_running.ToArray())

@@ -109,7 +109,6 @@ public static class GUI
     public static void Label(Rect position, GUIContent content) => Label(position, content, skin.label);
     public static void Label(Rect position, GUIContent content, GUIStyle style) =>
         Record("label", position, Visible(content?.text, style ?? GUIStyle.none), (style ?? GUIStyle.none).normal.textColor * color);
-    public static void Box(Rect position, string text) => Label(position, new GUIContent(text), skin.box);
     public static void DrawTexture(Rect position, Texture image) => DrawTexture(position, image, ScaleMode.StretchToFill);
     public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend = true)
     {
@@ -127,7 +126,6 @@ public static class GUI
         return true;
     }
 
-    public static string TextField(Rect position, string text) => TextField(position, text, skin.textField);
     public static string TextField(Rect position, string text, GUIStyle style)
     {
         Rect? s = OnScreen(position);
@@ -200,12 +198,10 @@ public static class GUI
     }
 }
 
-
 public sealed class GUISkin : ScriptableObject
 {
     public GUIStyle label { get; set; } = new GUIStyle { name = "label", wordWrap = true };
     public GUIStyle button { get; set; } = new GUIStyle { name = "button", alignment = TextAnchor.MiddleCenter };
-    public GUIStyle box { get; set; } = new GUIStyle { name = "box", alignment = TextAnchor.UpperCenter };
     public GUIStyle textField { get; set; } = new GUIStyle { name = "textfield" };
 }
 

@@ -92,16 +92,6 @@ public sealed class GameObject : Object
         }
     }
 
-    public T GetComponentInParent<T>(bool includeInactive = false)
-    {
-        for (Transform t = m_transform; t is not null; t = t.m_parent)
-        {
-            if (!includeInactive && !t.gameObject.activeInHierarchy) continue;
-            foreach (Component c in t.gameObject.m_components) if (c is T found) return found;
-        }
-        return default;
-    }
-
     // The whole hierarchy below and including this object, parents before children.
     internal void CollectTree(List<GameObject> into)
     {
@@ -121,11 +111,9 @@ public class Component : Object
     internal override void SetName(string value) { if (m_gameObject is not null) m_gameObject.name = value; else base.SetName(value); }
 
     public T GetComponent<T>() => m_gameObject.GetComponent<T>();
-    public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
     public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
     public T GetComponentInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
-    public T GetComponentInParent<T>(bool includeInactive = false) => m_gameObject.GetComponentInParent<T>(includeInactive);
 }
 
 public class Behaviour : Component
@@ -155,6 +143,4 @@ public class MonoBehaviour : Behaviour
     internal bool m_started;
 
     public Coroutine StartCoroutine(IEnumerator routine) => Coroutines.Start(this, routine);
-    public void StopCoroutine(Coroutine routine) => Coroutines.Stop(routine);
-    public void StopCoroutine(IEnumerator routine) => Coroutines.Stop(this, routine);
 }

@@ -69,7 +69,6 @@ public class Object
 
     // Objects on active GameObjects only, and Behaviours only while enabled.
     public static T[] FindObjectsOfType<T>() where T : Object => Find<T>(false, FindObjectsSortMode.None);
-    public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => Find<T>(false, sortMode);
     public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object =>
         Find<T>(findObjectsInactive == FindObjectsInactive.Include, sortMode);
 

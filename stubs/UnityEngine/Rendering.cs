@@ -97,7 +97,6 @@ public class Shader : Object
 public class Material : Object
 {
     readonly Dictionary<string, Color> m_colors = new Dictionary<string, Color>();
-    readonly Dictionary<string, Texture> m_textures = new Dictionary<string, Texture>();
 
     public Material(Shader shader)
     {
@@ -111,7 +110,6 @@ public class Material : Object
         name = source.name;
         shader = source.shader;
         m_colors = new Dictionary<string, Color>(source.m_colors);
-        m_textures = new Dictionary<string, Texture>(source.m_textures);
     }
 
     internal override Object CloneAsset() => new Material(this) { hideFlags = hideFlags };
@@ -121,8 +119,6 @@ public class Material : Object
 
     public void SetColor(string name, Color value) => m_colors[name] = value;
     public Color GetColor(string name) => m_colors.TryGetValue(name, out Color c) ? c : default;
-    public void SetTexture(string name, Texture value) => m_textures[name] = value;
-    public Texture GetTexture(string name) => m_textures.TryGetValue(name, out Texture t) ? t : null;
 }
 
 public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, DXT1 = 10, DXT5 = 12, BGRA32 = 14 }
@@ -160,12 +156,6 @@ public sealed class Texture2D : Texture
     public void SetPixel(int x, int y, Color color)
     {
         if (x >= 0 && y >= 0 && x < m_Width && y < m_Height) m_Pixels[y * m_Width + x] = color;
-    }
-
-    public void SetPixels(Color[] colors)
-    {
-        if (colors == null || colors.Length != m_Pixels.Length) throw new ArgumentException("SetPixels needs width * height colors.");
-        Array.Copy(colors, m_Pixels, colors.Length);
     }
 
     public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }

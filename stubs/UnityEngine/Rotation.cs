@@ -2,7 +2,6 @@
 // The engine's axes are left-handed: +X right, +Y up, +Z forward.
 using System;
 using System.Globalization;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
 namespace UnityEngine;
@@ -85,9 +84,6 @@ public struct Quaternion
         }
     }
 
-    public void Normalize() => this = normalized;
-    public static Quaternion Normalize(Quaternion q) => q.normalized;
-
     public static Quaternion Inverse(Quaternion q)
     {
         float n = Dot(q, q);
@@ -154,7 +150,6 @@ public struct Matrix4x4
     // Declared column by column, so the fields sit in memory in the [index] order.
     public float m00, m10, m20, m30, m01, m11, m21, m31, m02, m12, m22, m32, m03, m13, m23, m33;
 
-    public static Matrix4x4 zero => default;
     public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
 
     // Column-major: index = row + column * 4.
@@ -170,8 +165,6 @@ public struct Matrix4x4
         set => this[row + column * 4] = value;
     }
 
-    public Vector4 GetColumn(int i) => new Vector4(this[0, i], this[1, i], this[2, i], this[3, i]);
-
     public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
     {
         Matrix4x4 r = default;
@@ -180,12 +173,6 @@ public struct Matrix4x4
                 r[i, j] = a[i, 0] * b[0, j] + a[i, 1] * b[1, j] + a[i, 2] * b[2, j] + a[i, 3] * b[3, j];
         return r;
     }
-
-    public static Vector4 operator *(Matrix4x4 m, Vector4 v) => new Vector4(
-        m.m00 * v.x + m.m01 * v.y + m.m02 * v.z + m.m03 * v.w,
-        m.m10 * v.x + m.m11 * v.y + m.m12 * v.z + m.m13 * v.w,
-        m.m20 * v.x + m.m21 * v.y + m.m22 * v.z + m.m23 * v.w,
-        m.m30 * v.x + m.m31 * v.y + m.m32 * v.z + m.m33 * v.w);
 
     public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
         m00 * p.x + m01 * p.y + m02 * p.z + m03,
@@ -204,24 +191,4 @@ public struct Matrix4x4
             m33 = 1f,
         };
     }
-
-    public Matrix4x4 transpose
-    {
-        get
-        {
-            Matrix4x4 r = default;
-            for (int i = 0; i < 4; i++)
-                for (int j = 0; j < 4; j++)
-                    r[i, j] = this[j, i];
-            return r;
-        }
-    }
-
-    // System.Numerics reads the same 16 floats as the transpose, whose inverse is the
-    // transpose of the inverse, so the round trip gives the inverse. A singular matrix gives zero.
-    public Matrix4x4 inverse => System.Numerics.Matrix4x4.Invert(Numerics(this), out var inv) ? Unsafe.As<System.Numerics.Matrix4x4, Matrix4x4>(ref inv) : zero;
-    static System.Numerics.Matrix4x4 Numerics(Matrix4x4 m) => Unsafe.As<Matrix4x4, System.Numerics.Matrix4x4>(ref m);
-
-    public Vector3 lossyScale => new Vector3(((Vector3)GetColumn(0)).magnitude, ((Vector3)GetColumn(1)).magnitude, ((Vector3)GetColumn(2)).magnitude);
-    public Quaternion rotation => Quaternion.LookRotation(GetColumn(2), GetColumn(1));
 }

@@ -1,5 +1,5 @@
-// Stand-in for the game engine's UnityEngine API: Time, Input, Screen, Cursor, Random, Debug,
-// Application. The clock and the keys are driven by Engine.Step and Engine.PressKey.
+// Stand-in for the game engine's UnityEngine API: Time, Input, Screen, Cursor, Random, Debug.
+// The clock and the keys are driven by Engine.Step and Engine.PressKey.
 using System;
 using System.Collections.Generic;
 
@@ -10,14 +10,12 @@ public static class Time
     public static float time { get; private set; }
     public static float deltaTime { get; private set; }
     public static float unscaledTime { get; private set; }
-    public static float unscaledDeltaTime { get; private set; }
     public static int frameCount { get; private set; }
     public static float timeScale { get; set; } = 1f;
     public static float fixedDeltaTime { get; set; } = 0.02f;
 
     internal static void Advance(float dt)
     {
-        unscaledDeltaTime = dt;
         unscaledTime += dt;
         deltaTime = dt * timeScale;
         time += deltaTime;
@@ -26,7 +24,7 @@ public static class Time
 
     internal static void Reset()
     {
-        time = deltaTime = unscaledTime = unscaledDeltaTime = 0f;
+        time = deltaTime = unscaledTime = 0f;
         frameCount = 0;
         timeScale = 1f;
         fixedDeltaTime = 0.02f;
@@ -109,13 +107,5 @@ public static class Random
 
 public static class Debug
 {
-    public static void Log(object message) => Console.WriteLine(message);
-    public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
     public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
-    public static void LogException(Exception exception) => Messages.LogException(exception);
-}
-
-public static class Application
-{
-    public static bool isPlaying => true;
 }

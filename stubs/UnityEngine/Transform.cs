@@ -1,10 +1,9 @@
 // Stand-in for the game engine's UnityEngine API: Transform, the position of every GameObject.
-using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine;
 
-public class Transform : Component, IEnumerable
+public class Transform : Component
 {
     internal Transform m_parent;
     internal readonly List<Transform> m_children = new List<Transform>();
@@ -13,20 +12,6 @@ public class Transform : Component, IEnumerable
     internal Vector3 m_localScale = Vector3.one;
 
     internal Transform(GameObject owner) { m_gameObject = owner; }
-
-    public Transform parent { get => m_parent; set => SetParent(value, true); }
-
-    public Transform root
-    {
-        get
-        {
-            Transform t = this;
-            while (t.m_parent is not null) t = t.m_parent;
-            return t;
-        }
-    }
-
-    public IEnumerator GetEnumerator() => m_children.ToArray().GetEnumerator();
 
     // "a/b/c": each part names a direct child of the one before.
     public Transform Find(string n)
@@ -46,8 +31,6 @@ public class Transform : Component, IEnumerable
         }
         return at;
     }
-
-    public void SetParent(Transform p) => SetParent(p, true);
 
     public void SetParent(Transform p, bool worldPositionStays)
     {
@@ -91,12 +74,9 @@ public class Transform : Component, IEnumerable
         set => m_localRotation = m_parent is null ? value : Quaternion.Inverse(m_parent.rotation) * value;
     }
 
-    public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
     public Vector3 lossyScale => m_parent is null ? m_localScale : Vector3.Scale(m_parent.lossyScale, m_localScale);
 
     public Vector3 forward => rotation * Vector3.forward;
-    public Vector3 right => rotation * Vector3.right;
-    public Vector3 up => rotation * Vector3.up;
 
     // Scale, then rotate, then move, for this transform and each parent in turn.
     public Vector3 TransformPoint(Vector3 p)
