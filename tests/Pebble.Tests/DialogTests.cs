@@ -37,9 +37,7 @@ namespace Pebble.Tests
             clip.GetData(pcm, 0);
             Assert.InRange(pcm.Max(), 0.4f, 0.6f);
 
-            PebbleCompanion pebble = PebbleHost.PlacePebble(PebbleHost.Player.transform.position + Vector3.forward * 3f);
-            PebbleHost.Step();
-            Assert.True(pebble.Interact(PebbleHost.Player, false, false));
+            PebbleCompanion pebble = Window.Open();
 
             Chat.NpcText said = Chat.instance.GetNpcTextInfo(pebble.gameObject);
             Assert.Contains(said.m_text, greetings.Select(l => l.Text));

@@ -18,8 +18,6 @@ namespace Pebble.Tests
 
         private static long BankFile() => JObject.Parse(File.ReadAllText(BankPath))["Balance"].Value<long>();
         private static int Pocket() => PebbleHost.Player.GetInventory().CountItems("$item_coins");
-        private static void GiveCoins(int amount) =>
-            PebbleHost.Player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), amount);
 
         /// <summary>Stone weighs 2 kg a piece, 50 to a stack.</summary>
         private static void GiveStone(int amount)
@@ -77,7 +75,7 @@ namespace Pebble.Tests
         public void DepositGoesIntoTheBankFileAndANewStartLoadsIt()
         {
             PebbleHost.Start();
-            GiveCoins(150);
+            Window.Give("Coins", 150);
             Assert.True(PebbleBank.Deposit(PebbleHost.Player, 100));
             Assert.Equal(50, Pocket());
             Assert.Equal(100, PebbleBank.Balance);
@@ -100,14 +98,14 @@ namespace Pebble.Tests
         {
             PebbleHost.Start();
             PebbleBank.ServerSetBalance(100);
-            GiveCoins(30);
+            Window.Give("Coins", 30);
             Assert.True(PebbleBank.DeductFunds(PebbleHost.Player, 80));
             Assert.Equal(0, Pocket());
             Assert.Equal(50, PebbleBank.Balance);
             Assert.Equal(50, BankFile());
 
             PebbleBank.UseBankForPurchases = false;
-            GiveCoins(20);
+            Window.Give("Coins", 20);
             Assert.False(PebbleBank.DeductFunds(PebbleHost.Player, 30));
             Assert.Equal(20, Pocket());
             Assert.True(PebbleBank.DeductFunds(PebbleHost.Player, 20));
