@@ -166,7 +166,7 @@ public class PebbleWebGui
                 PlayerConnected = localPlayer != null,
                 PlayerName = localPlayer != null ? localPlayer.GetPlayerName() : "",
                 GoldHeld = (localPlayer != null && localPlayer.GetInventory() != null)
-                    ? localPlayer.GetInventory().CountItems("Coins")
+                    ? localPlayer.GetInventory().CountItems(PebbleBank.GetSharedName(PebbleBank.CoinItemName))
                     : 0
             }
         };

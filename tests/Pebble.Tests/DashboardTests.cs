@@ -38,6 +38,7 @@ namespace Pebble.Tests
         public async Task PageCarriesTheMenubarAndStateEverySection()
         {
             PebbleHost.Start();
+            Window.Give("Coins", 10);
 
             string page = await m_http.GetStringAsync(Url("/"));
             Assert.Contains("<nav class='top'>", page);
@@ -55,6 +56,7 @@ namespace Pebble.Tests
             Assert.True((bool)state["Bank"]["PlayerConnected"]);
             Assert.Equal("Player", (string)state["Bank"]["PlayerName"]);
             Assert.Equal(0, (long)state["Bank"]["Balance"]);
+            Assert.Equal(10, (int)state["Bank"]["GoldHeld"]);
         }
 
         [Fact]
