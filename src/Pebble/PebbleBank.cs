@@ -14,7 +14,7 @@ namespace Pebble
         public static bool UseBankForPurchases = true;
 
         public static long Balance { get; private set; }
-        private static bool s_rpcRegistered;
+        private static ZRoutedRpc s_registeredRpc;
 
         private static string BankFilePath => Path.Combine(BepInEx.Paths.ConfigPath, "pebble_bank.json");
 
@@ -42,7 +42,7 @@ namespace Pebble
 
         public static void RegisterRPCs()
         {
-            if (s_rpcRegistered || ZRoutedRpc.instance == null) return;
+            if (ZRoutedRpc.instance == null || ZRoutedRpc.instance == s_registeredRpc) return;
 
             ZRoutedRpc.instance.Register<long>("PebbleBank_SyncBalance", RPC_SyncBalance);
             ZRoutedRpc.instance.Register<long>("PebbleBank_RequestSync", RPC_RequestSync);
@@ -50,7 +50,7 @@ namespace Pebble
             ZRoutedRpc.instance.Register<long>("PebbleBank_ServerWithdraw", RPC_ServerWithdraw);
             ZRoutedRpc.instance.Register<long>("PebbleBank_ReceiveWithdrawal", RPC_ReceiveWithdrawal);
 
-            s_rpcRegistered = true;
+            s_registeredRpc = ZRoutedRpc.instance;
             PebblePlugin.Log.LogInfo("PebbleBank: ZRoutedRpc endpoints registered.");
 
             // If we are a client, request server to sync balance immediately

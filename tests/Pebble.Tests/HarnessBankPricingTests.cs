@@ -131,6 +131,16 @@ namespace Pebble.Tests
         }
 
         [Fact]
+        public void ANewWorldSessionHandlesTheBankCallsAgain()
+        {
+            PebbleHost.Start();
+            GameHost.StartWorld();
+            PebbleHost.Step(3);
+            ZRoutedRpc.instance.InvokeRoutedRPC(0L, "PebbleBank_ServerDeposit", 40L);
+            Assert.Equal(40, PebbleBank.Balance);
+        }
+
+        [Fact]
         public void DefaultPricingIsWrittenAndReadByTheCosts()
         {
             PebbleHost.Start();

@@ -57,7 +57,6 @@ namespace Pebble.Tests
             // Static state that the plug-in keeps for the life of the process.
             SetStatic(typeof(PebbleDialog), "s_pluginDir", DialogDir);
             PebbleDialog.Data = new PebbleDialogData();
-            SetStatic(typeof(PebbleBank), "s_rpcRegistered", false);
             SetStatic(typeof(PebbleCompanion), "s_cleanupFinished", false);
             PebbleBank.UseBankForPurchases = true;
             ManualLogSource.ClearLines();
