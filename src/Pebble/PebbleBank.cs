@@ -49,6 +49,7 @@ namespace Pebble
             ZRoutedRpc.instance.Register<long>("PebbleBank_ServerDeposit", RPC_ServerDeposit);
             ZRoutedRpc.instance.Register<long>("PebbleBank_ServerWithdraw", RPC_ServerWithdraw);
             ZRoutedRpc.instance.Register<long>("PebbleBank_ReceiveWithdrawal", RPC_ReceiveWithdrawal);
+            ZRoutedRpc.instance.Register<long>("PebbleBank_ServerDeduct", RPC_ServerDeduct);
 
             s_registeredRpc = ZRoutedRpc.instance;
             PebblePlugin.Log.LogInfo("PebbleBank: ZRoutedRpc endpoints registered.");
@@ -239,7 +240,7 @@ namespace Pebble
 
             if (ZNet.instance != null && !ZNet.instance.IsServer() && ZRoutedRpc.instance != null)
             {
-                ZRoutedRpc.instance.InvokeRoutedRPC(0L, "PebbleBank_ServerWithdraw", (long)fromBank);
+                ZRoutedRpc.instance.InvokeRoutedRPC(0L, "PebbleBank_ServerDeduct", (long)fromBank);
             }
             else
             {
@@ -324,6 +325,15 @@ namespace Pebble
                     // Send back the success RPC so local client adds Coins to inventory
                     ZRoutedRpc.instance.InvokeRoutedRPC(sender, "PebbleBank_ReceiveWithdrawal", amount);
                 }
+            }
+        }
+
+        // The vault part of a client's purchase: taken on the server, no coins sent back.
+        private static void RPC_ServerDeduct(long sender, long amount)
+        {
+            if (ZNet.instance != null && ZNet.instance.IsServer())
+            {
+                Withdraw(amount);
             }
         }
 

@@ -141,6 +141,29 @@ namespace Pebble.Tests
         }
 
         [Fact]
+        public void AClientsVaultPaidPurchaseTakesTheVaultPartOnTheServerOnly()
+        {
+            PebbleHost.Start();
+            PebbleBank.ServerSetBalance(50);
+            Window.Give("Coins", 5);
+            Window.Open();
+            Window.Click("🧪 Potions");
+
+            // As a client, the purchase only sends routed calls; the server half delivers them.
+            ZRoutedRpc rpc = ZRoutedRpc.instance;
+            int sent = rpc.m_calls.Count;
+            ZNet.instance.m_isServer = false;
+            Window.ClickInRow("Minor Healing Mead", "Buy x1");
+            var calls = rpc.m_calls.Skip(sent).ToList();
+            ZNet.instance.m_isServer = true;
+            foreach (var call in calls) rpc.InvokeRoutedRPC(call.Target, call.Method, call.Args);
+
+            Assert.Equal(40, PebbleBank.Balance);
+            Assert.Equal(0, Pocket());
+            Assert.Equal(1, Window.Count("MeadHealthMinor"));
+        }
+
+        [Fact]
         public void DefaultPricingIsWrittenAndReadByTheCosts()
         {
             PebbleHost.Start();
