@@ -83,6 +83,8 @@ namespace Pebble
             catch (Exception ex)
             {
                 PebblePlugin.Log.LogWarning("PebbleBank: failed to load bank file: " + ex.Message);
+                // Kept beside it, so the next Save doesn't lose the stored balance.
+                try { File.Copy(BankFilePath, BankFilePath + ".bak", true); } catch { }
             }
         }
 
@@ -316,7 +318,7 @@ namespace Pebble
         {
             if (ZNet.instance != null && ZNet.instance.IsServer())
             {
-                if (Balance >= amount)
+                if (amount > 0 && Balance >= amount)
                 {
                     Balance -= amount;
                     Save();

@@ -55,7 +55,7 @@ namespace Pebble
                     return;
                 }
 
-                GameObject clone = GameObject.Instantiate(belt);
+                GameObject clone = PrefabManager.Instance.CreateClonedPrefab(PrefabName, belt);
                 clone.name = PrefabName;
 
                 ItemDrop itemDrop = clone.GetComponent<ItemDrop>();

@@ -38,6 +38,8 @@ namespace Pebble.Tests
             Assert.Equal(2f, shared.m_weight);
             Assert.Equal(1, shared.m_maxStackSize);
             Assert.IsType<SE_PebbleBelt>(shared.m_equipStatusEffect);
+            // A prefab, kept out of the live world like the game's own.
+            Assert.False(prefab.activeInHierarchy);
 
             Player player = PebbleHost.Player;
             var belt = player.GetInventory().AddItem(PebbleLiftBelt.PrefabName, 1, 3, 0, 0, "");
@@ -91,6 +93,15 @@ namespace Pebble.Tests
             typeof(PebbleBank).GetProperty(nameof(PebbleBank.Balance)).SetValue(null, 0L);
             PebbleHost.Restart();
             Assert.Equal(100, PebbleBank.Balance);
+
+            // A damaged file is kept beside the new one, so the next save loses no balance.
+            string damaged = "{ \"Balance\": 100,";
+            File.WriteAllText(BankPath, damaged);
+            PebbleHost.Restart();
+            Assert.True(PebbleHost.Logged("failed to load bank file"));
+            PebbleBank.ServerSetBalance(5);
+            Assert.Equal(5, BankFile());
+            Assert.Equal(damaged, File.ReadAllText(BankPath + ".bak"));
         }
 
         [Fact]
@@ -118,11 +129,14 @@ namespace Pebble.Tests
         }
 
         [Fact]
-        public void RoutedSyncRequestIsAnsweredWithTheBalance()
+        public void RoutedSyncRequestIsAnsweredWithTheBalanceAndANegativeWithdrawalIsRefused()
         {
             PebbleHost.Start();
             PebbleBank.ServerSetBalance(77);
             ZRoutedRpc rpc = ZRoutedRpc.instance;
+            rpc.InvokeRoutedRPC(0L, "PebbleBank_ServerWithdraw", -40L);
+            Assert.Equal(77, PebbleBank.Balance);
+            Assert.Equal(77, BankFile());
             rpc.InvokeRoutedRPC(0L, "PebbleBank_RequestSync", 0L);
             var answer = rpc.m_calls.Last();
             Assert.Equal("PebbleBank_SyncBalance", answer.Method);
