@@ -70,8 +70,10 @@ namespace Pebble
             {
                 PebblePlugin.Log.LogError("Pebble: Failed to load dialog config: " + e);
                 // A parse failure resets to an empty data object. Initialize's Save then
-                // overwrites the unreadable file with the defaults only.
+                // overwrites the unreadable file with the defaults only, so the user's lines and
+                // audio links are kept beside it first.
                 Data = new PebbleDialogData();
+                try { File.Copy(ConfigPath, ConfigPath + ".bak", true); } catch { }
             }
         }
 

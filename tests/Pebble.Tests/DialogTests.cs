@@ -71,7 +71,8 @@ namespace Pebble.Tests
             Assert.Equal(9, saved.Broke.Count);
             Assert.Equal(8, PebbleDialog.Data.Greeting.Count);
 
-            File.WriteAllText(DialogPath, "{ \"Greeting\": [ { \"Text\": ");
+            string damaged = File.ReadAllText(DialogPath).TrimEnd().TrimEnd('}') + ",";
+            File.WriteAllText(DialogPath, damaged);
             PebbleHost.Restart();
 
             Assert.True(PebbleHost.Logged("Failed to load dialog config"));
@@ -79,6 +80,8 @@ namespace Pebble.Tests
             Assert.Equal(7, saved.Greeting.Count);
             Assert.DoesNotContain(saved.Greeting, l => l.Text == "Hail, stonefriend.");
             Assert.All(saved.Greeting.Concat(saved.Random), l => Assert.Equal("", l.AudioFile));
+            // The user's own lines and audio links are kept beside it.
+            Assert.Equal(damaged, File.ReadAllText(DialogPath + ".bak"));
         }
 
         [Fact]
