@@ -445,9 +445,8 @@ namespace Pebble
             // A waiting reward can always be collected, whatever the inventory holds.
             bool turnable = ready || HasNeeds(contract, inv);
             string verb = ready ? "Receive rewards" : "Turn in";
-            // Narrow series rows put the button at the bottom, in the 36 px that RowHeight adds
-            // for them.
-            float y = contract.Series && !wide ? row.yMax - 36 : row.y + 28;
+            // Narrow rows put the button at the bottom, in the room that RowHeight adds for it.
+            float y = !wide ? row.yMax - 36 : row.y + 28;
             Rect button = wide ? new Rect(row.xMax - 158, y, 146, 28) : new Rect(row.x + 10, y, 160, 28);
             Color turnableColor = new Color(0.18f, 0.45f, 0.25f, 0.95f);
             Color inactiveColor = new Color(0.14f, 0.16f, 0.20f, 0.7f);
@@ -706,7 +705,12 @@ namespace Pebble
                 if (loaded != null && loaded.Players != null)
                     s_save = loaded;
             }
-            catch (Exception ex) { PebblePlugin.Log?.LogWarning("Pebble: could not read pebble_quests.json: " + ex.Message); }
+            catch (Exception ex)
+            {
+                PebblePlugin.Log?.LogWarning("Pebble: could not read pebble_quests.json: " + ex.Message);
+                // Kept beside it, so the next Save doesn't wipe every character's progress.
+                try { File.Copy(SavePath, SavePath + ".bak", true); } catch { }
+            }
         }
 
         /// <summary>

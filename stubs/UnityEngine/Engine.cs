@@ -91,6 +91,7 @@ public static class Engine
         Time.Reset();
         Input.Reset();
         Cursor.visible = true;
+        Screen.width = 1920;
         Cursor.lockState = CursorLockMode.None;
         Random.InitState(DefaultRandomSeed);
     }

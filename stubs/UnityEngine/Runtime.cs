@@ -33,7 +33,8 @@ public static class Time
 
 public static class Screen
 {
-    public static int width => 1920;
+    // The game window's width; a test may make it narrower, and Engine.Reset sets it back.
+    public static int width { get; set; } = 1920;
     public static int height => 1080;
 }
 

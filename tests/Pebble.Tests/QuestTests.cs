@@ -88,6 +88,34 @@ namespace Pebble.Tests
             Window.Click("Completed 2");
             Assert.True(Window.Shows("Pebble's Welcome"));
             Assert.True(Window.Shows("Skip to My Lou"));
+
+            // A damaged file is kept beside the new one, so the next save loses no progress.
+            string path = Path.Combine(BepInEx.Paths.ConfigPath, "pebble_quests.json");
+            string damaged = saved.Substring(0, saved.Length / 2);
+            File.WriteAllText(path, damaged);
+            ForgetQuests();
+            PebbleHost.Restart();
+            Window.Give("Wood", 20);
+            Window.Give("Stone", 10);
+            Window.Open();
+            Window.Click("📜 Bounties");
+            Window.ClickInRow("Pebble's Welcome", "Turn in");
+            Assert.Contains("\"" + PebbleHost.Player.GetPlayerID() + "\"", File.ReadAllText(path));
+            Assert.Equal(damaged, File.ReadAllText(path + ".bak"));
+        }
+
+        [Fact]
+        public void OnANarrowScreenTheButtonSitsBelowTheRowsText()
+        {
+            PebbleHost.Start();
+            Screen.width = 600;
+            Window.Open();
+            Window.Click("📜 Bounties");
+            Rect title = GUI.Find("Pebble's Welcome").Rect;
+            var below = GUI.LastPass.Where(d => d.Kind == "label" && d.Rect.y > title.y).OrderBy(d => d.Rect.y).ToList();
+            Rect status = below.First(d => d.Text.EndsWith("25 coins")).Rect;
+            Rect button = below.First(d => d.Text == "Turn in").Rect;
+            Assert.True(button.y >= status.yMax, "button " + button + " over the text ending at " + status.yMax);
         }
 
         [Fact]
