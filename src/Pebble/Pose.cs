@@ -27,7 +27,7 @@ namespace Pebble
             public bool SamplePosition(float time, out Vector3 value)
             {
                 value = default;
-                return Sample(this.PosTimes, this.Positions, this.PositionStep, time, out value);
+                return Sample(this.PosTimes, this.Positions, this.PositionStep, time, ref value);
             }
 
             public bool SampleRotation(float time, out Quaternion value)
@@ -57,16 +57,14 @@ namespace Pebble
             public bool SampleScale(float time, out Vector3 value)
             {
                 value = Vector3.one;
-                return Sample(this.ScaleTimes, this.Scales, this.ScaleStep, time, out value);
+                return Sample(this.ScaleTimes, this.Scales, this.ScaleStep, time, ref value);
             }
 
             private static bool Sample(float[] times, Vector3[] values, bool step,
-                    float time, out Vector3 value)
+                    float time, ref Vector3 value)
             {
-                value = default;
-
-                // False means the channel has no keys. Values needs at least as many entries as
-                // times.
+                // False means the channel has no keys, and value keeps the caller's fallback. Values
+                // needs at least as many entries as times.
                 if (times == null || values == null || times.Length == 0)
                 {
                     return false;
