@@ -626,6 +626,12 @@ public class PebbleGUI : MonoBehaviour
 
     private void DrawLiftHarnessSubcard(Rect r, Player player)
     {
+        if (!PebbleSettings.LiftBeltEnabled.Value)
+        {
+            GUI.Label(r, "The Lift-Harness is turned off in the Pebble config.");
+            return;
+        }
+
         Inventory inv = player.GetInventory();
         ItemDrop.ItemData belt = FindLiftBelt(inv);
 
@@ -1610,6 +1616,13 @@ public class PebbleGUI : MonoBehaviour
         if (prefab.StartsWith("OminousUpgrade_"))
         {
             ExecuteSounderAttunementPurchase(player, prefab, name, unitPrice);
+            return;
+        }
+
+        // Without the Ominous mod there is no sounder to hand over, so nothing is charged.
+        if (prefab == "OminousRadar" && !HasOminousInstalled())
+        {
+            SetStatus("The Ominous Sounder needs the Ominous mod installed.");
             return;
         }
 

@@ -71,6 +71,10 @@ namespace Pebble.Tests
         {
             PebbleHost.Start("3 - PackGolem/LiftBeltEnabled=false");
             Assert.Null(ObjectDB.instance.GetItemPrefab(PebbleLiftBelt.PrefabName));
+            // The forge is not offered, so no materials are taken for an item that isn't there.
+            Window.Open();
+            Assert.True(Window.Shows("The Lift-Harness is turned off in the Pebble config."));
+            Assert.False(Window.Shows("FORGE LIFT-HARNESS (TIER 1)"));
         }
 
         [Fact]

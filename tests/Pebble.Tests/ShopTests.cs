@@ -183,6 +183,10 @@ namespace Pebble.Tests
             Window.ClickInRow("Sounder Tuning: Swamp & Ocean", "Buy x1");
             Assert.StartsWith("You need an Ominous Sounder", Window.Status);
             Assert.Equal(110, PebbleBank.Balance);
+            // Without the Ominous mod the sounder itself is refused unpaid.
+            Window.ClickInRow("Ominous Sounder", "Buy x1");
+            Assert.Equal("The Ominous Sounder needs the Ominous mod installed.", Window.Status);
+            Assert.Equal(110, PebbleBank.Balance);
         }
 
         [Fact]
