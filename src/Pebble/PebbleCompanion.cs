@@ -51,9 +51,9 @@ namespace Pebble
             if (m_anim != null) m_anim.Shutdown();
         }
 
-        // Reapply the configured scale to a copy that is already in the
+        // Reapply the configured placement to a copy that is already in the
         // world.
-        public void ApplyScale()
+        public void ReapplyPlacement()
         {
             ApplyPlacement(transform, false);
         }
@@ -108,13 +108,13 @@ namespace Pebble
             config.ClampPlacement();
             PebblePricing.Save(false);
 
-            int moved = RefreshAllScales();
+            int moved = RefreshAllPlacements();
 
             PebblePiece.RefreshPrefabPlacement();
             PebblePlugin.Log.LogInfo($"Pebble: placement scale {config.NpcScale:0.00}, offset ({config.NpcOffsetX:0.00}, {config.NpcOffsetY:0.00}, {config.NpcOffsetZ:0.00}) m, facing {config.NpcYaw:0} degrees, on {moved} loaded copy(s).");
         }
 
-        public static int RefreshAllScales()
+        public static int RefreshAllPlacements()
         {
             int moved = 0;
             try
@@ -123,7 +123,7 @@ namespace Pebble
                 for (int i = 0; i < all.Length; i++)
                 {
                     if (all[i] == null) continue;
-                    all[i].ApplyScale();
+                    all[i].ReapplyPlacement();
                     moved++;
                 }
             }
@@ -155,10 +155,10 @@ namespace Pebble
 
             // The animation sits on 'Armature' when there is one, otherwise
             // on the visual itself.
-            Transform horse = visual.Find("Armature");
-            if (horse == null) horse = visual;
-            m_anim = horse.GetComponent<PebbleNpcAnim>();
-            if (m_anim == null) m_anim = horse.gameObject.AddComponent<PebbleNpcAnim>();
+            Transform armature = visual.Find("Armature");
+            if (armature == null) armature = visual;
+            m_anim = armature.GetComponent<PebbleNpcAnim>();
+            if (m_anim == null) m_anim = armature.gameObject.AddComponent<PebbleNpcAnim>();
             int bones = m_anim.Play();
 
             if (!m_logged)

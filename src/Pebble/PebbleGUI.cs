@@ -542,12 +542,12 @@ public class PebbleGUI : MonoBehaviour
 
         for (int i = 0; i < reqs.Count; i++)
         {
-            MatReq r_mat = reqs[i];
+            MatReq req = reqs[i];
             // For coins, GetAvailableFunds returns a long. It is clamped to int.MaxValue before
             // the cast so that a very large vault cannot wrap to a negative count and fail the
             // affordability check.
-            int count = r_mat.Prefab == "Coins" ? (int)Math.Min(int.MaxValue, PebbleBank.GetAvailableFunds(player)) : inv.CountItems(PebbleBank.GetSharedName(r_mat.Prefab));
-            bool hasEnough = count >= r_mat.Amount;
+            int count = req.Prefab == "Coins" ? (int)Math.Min(int.MaxValue, PebbleBank.GetAvailableFunds(player)) : inv.CountItems(PebbleBank.GetSharedName(req.Prefab));
+            bool hasEnough = count >= req.Amount;
             if (!hasEnough)
             {
                 canAfford = false;
@@ -557,9 +557,9 @@ public class PebbleGUI : MonoBehaviour
             string status = hasEnough ? "✓" : "✗";
             // "(Pocket + Vault)" is shown only when direct bank pay is on and the vault holds
             // coins. Otherwise the count is labelled as if it came from the pocket alone.
-            string str = r_mat.Prefab == "Coins" && PebbleBank.UseBankForPurchases && PebbleBank.Balance > 0 
-                ? $"{status} {r_mat.Name}: {count:N0} / {r_mat.Amount:N0} (Pocket + Vault)" 
-                : $"{status} {r_mat.Name}: {count:N0} / {r_mat.Amount:N0}";
+            string str = req.Prefab == "Coins" && PebbleBank.UseBankForPurchases && PebbleBank.Balance > 0 
+                ? $"{status} {req.Name}: {count:N0} / {req.Amount:N0} (Pocket + Vault)" 
+                : $"{status} {req.Name}: {count:N0} / {req.Amount:N0}";
 
             Rect matRect = new Rect(r.x, curY, r.width, 24f);
             DrawBox(matRect, new Color(0.06f, 0.08f, 0.12f, 0.8f), new Color(0.18f, 0.22f, 0.30f, 0.6f), 1f);

@@ -77,14 +77,14 @@ namespace Pebble
                 shared.m_itemType = ItemDrop.ItemData.ItemType.Utility;
 
                 // Replace the equip status effect with the custom Pebble's Lift-Harness effect
-                SE_PebbleBelt belSe = ScriptableObject.CreateInstance<SE_PebbleBelt>();
-                belSe.name = "SE_PebbleBelt";
-                belSe.m_name = ItemName;
+                SE_PebbleBelt beltEffect = ScriptableObject.CreateInstance<SE_PebbleBelt>();
+                beltEffect.name = "SE_PebbleBelt";
+                beltEffect.m_name = ItemName;
                 // Borrows the clone's first icon, or none when it has no icons.
-                belSe.m_icon = shared.m_icons.Length > 0 ? shared.m_icons[0] : null;
-                belSe.m_tooltip = ItemDesc;
-                belSe.m_ttl = 0f;
-                shared.m_equipStatusEffect = belSe;
+                beltEffect.m_icon = shared.m_icons.Length > 0 ? shared.m_icons[0] : null;
+                beltEffect.m_tooltip = ItemDesc;
+                beltEffect.m_ttl = 0f;
+                shared.m_equipStatusEffect = beltEffect;
 
                 // Register with Jotunn ItemManager
                 ItemConfig config = new ItemConfig

@@ -28,7 +28,7 @@ public class PebblePlugin : BaseUnityPlugin
     /// Can be called from any thread. The action runs later on the main thread in Update, and a
     /// null action is dropped.
     /// </summary>
-    public void Ask(Action action)
+    public void RunOnMainThread(Action action)
     {
         if (action != null) m_mainThreadQueue.Enqueue(action);
     }

@@ -104,7 +104,7 @@ namespace Pebble
             Save(announce: true);
 
             // The refreshes run last, after validation and after Save has synced the settings.
-            PebbleCompanion.RefreshAllScales();
+            PebbleCompanion.RefreshAllPlacements();
             PebblePiece.RefreshPrefabPlacement();
         }
 

@@ -198,7 +198,7 @@ public class PebbleWebGui
         if (updated != null)
         {
             var snapshot = updated;
-            m_plugin.Ask((Action)delegate
+            m_plugin.RunOnMainThread((Action)delegate
             {
                 PebblePricing.ApplyAndSave(snapshot);
             });
@@ -236,7 +236,7 @@ public class PebbleWebGui
         var updated = JsonConvert.DeserializeObject<PebbleDialogData>(body);
         if (updated != null)
         {
-            m_plugin.Ask((Action)delegate
+            m_plugin.RunOnMainThread((Action)delegate
             {
                 PebbleDialog.Data = updated;
                 PebbleDialog.Save();
@@ -276,7 +276,7 @@ public class PebbleWebGui
 
             if (payload != null)
             {
-                m_plugin.Ask((Action)delegate
+                m_plugin.RunOnMainThread((Action)delegate
                 {
                     if (payload.action == "deposit" && payload.amount > 0)
                     {
@@ -361,7 +361,7 @@ public class PebbleWebGui
             return;
         }
 
-        m_plugin.Ask((Action)delegate
+        m_plugin.RunOnMainThread((Action)delegate
         {
             PebbleCompanion.CommitPlacement(
                 updated.NpcScale,
@@ -383,11 +383,11 @@ public class PebbleWebGui
         }
 
         // The two refreshes run after the defaults are created and saved over the file.
-        m_plugin.Ask((Action)delegate
+        m_plugin.RunOnMainThread((Action)delegate
         {
             PebblePricing.CreateDefaults();
             PebblePricing.Save(announce: true);
-            PebbleCompanion.RefreshAllScales();
+            PebbleCompanion.RefreshAllPlacements();
             PebblePiece.RefreshPrefabPlacement();
         });
         Write(context, "application/json", @"{""status"":""ok""}");

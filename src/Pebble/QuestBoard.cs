@@ -637,10 +637,10 @@ namespace Pebble
                 .CalcHeight(new GUIContent(job.Blurb ?? ""), textWidth);
             float progress = Style(11, false, TextAnchor.UpperLeft, ColWhite, true)
                 .CalcHeight(new GUIContent(status), textWidth);
-            float more = 30f + blurb + 4f + progress + 12f;
+            float height = 30f + blurb + 4f + progress + 12f;
             if (!wide)
-                more += 36f;
-            return Mathf.Max(more, wide ? 110f : 150f);
+                height += 36f;
+            return Mathf.Max(height, wide ? 110f : 150f);
         }
 
         /// <summary>

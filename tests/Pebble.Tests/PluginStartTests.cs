@@ -30,7 +30,7 @@ namespace Pebble.Tests
 
             // The main-thread queue is drained by the next frame.
             bool ran = false;
-            PebbleHost.Plugin.Ask(() => ran = true);
+            PebbleHost.Plugin.RunOnMainThread(() => ran = true);
             PebbleHost.Step();
             Assert.True(ran);
 
