@@ -277,7 +277,7 @@ namespace Pebble
         {
             if (hold) return false;
 
-            if (user == (Humanoid)Player.m_localPlayer)
+            if (user == Player.m_localPlayer)
             {
                 PebbleGUI.Instance?.Open(this);
                 return true;

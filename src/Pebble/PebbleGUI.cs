@@ -339,10 +339,6 @@ public class PebbleGUI : MonoBehaviour
         {
             // Coins are counted by their shared name as resolved through PebbleBank.
             pocketCoins = player.GetInventory().CountItems(PebbleBank.GetSharedName("Coins"));
-            if (pocketCoins == 0)
-            {
-                pocketCoins = player.GetInventory().CountItems(PebbleBank.GetSharedName("Coins"));
-            }
         }
         // The vault balance is a long and is shown with thousands separators.
         long vaultBalance = PebbleBank.Balance;
@@ -1357,11 +1353,8 @@ public class PebbleGUI : MonoBehaviour
         {
             if (hasPocket)
             {
-                // The amount is copied before the deposit so the status line reports the figure
-                // that was requested.
-                int toDep = pocketCoins;
-                PebbleBank.Deposit(player, toDep);
-                SetStatus($"Deposited all {toDep:N0} Coins into the Vault.");
+                PebbleBank.Deposit(player, pocketCoins);
+                SetStatus($"Deposited all {pocketCoins:N0} Coins into the Vault.");
             }
         }
 

@@ -197,10 +197,9 @@ public class PebbleWebGui
         var updated = JsonConvert.DeserializeObject<PebblePricingData>(body);
         if (updated != null)
         {
-            var snapshot = updated;
-            m_plugin.RunOnMainThread((Action)delegate
+            m_plugin.RunOnMainThread(delegate
             {
-                PebblePricing.ApplyAndSave(snapshot);
+                PebblePricing.ApplyAndSave(updated);
             });
             // The reply only confirms the payload parsed. It carries no result from the apply.
             Write(context, "application/json", @"{""status"":""ok""}");
@@ -236,7 +235,7 @@ public class PebbleWebGui
         var updated = JsonConvert.DeserializeObject<PebbleDialogData>(body);
         if (updated != null)
         {
-            m_plugin.RunOnMainThread((Action)delegate
+            m_plugin.RunOnMainThread(delegate
             {
                 PebbleDialog.Data = updated;
                 PebbleDialog.Save();
@@ -276,7 +275,7 @@ public class PebbleWebGui
 
             if (payload != null)
             {
-                m_plugin.RunOnMainThread((Action)delegate
+                m_plugin.RunOnMainThread(delegate
                 {
                     if (payload.action == "deposit" && payload.amount > 0)
                     {
@@ -361,7 +360,7 @@ public class PebbleWebGui
             return;
         }
 
-        m_plugin.RunOnMainThread((Action)delegate
+        m_plugin.RunOnMainThread(delegate
         {
             PebbleCompanion.CommitPlacement(
                 updated.NpcScale,
@@ -383,7 +382,7 @@ public class PebbleWebGui
         }
 
         // The two refreshes run after the defaults are created and saved over the file.
-        m_plugin.RunOnMainThread((Action)delegate
+        m_plugin.RunOnMainThread(delegate
         {
             PebblePricing.CreateDefaults();
             PebblePricing.Save(announce: true);

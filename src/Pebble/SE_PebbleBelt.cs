@@ -26,8 +26,7 @@ namespace Pebble
 
         public override void ModifyMaxCarryWeight(float baseLimit, ref float limit)
         {
-            float bonus = GetCurrentBonus();
-            limit += bonus;
+            limit += GetCurrentBonus();
         }
 
         public override void ModifyRunStaminaDrain(float baseDrain, ref float drain, Vector3 dir)
