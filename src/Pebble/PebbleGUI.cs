@@ -338,7 +338,7 @@ public class PebbleGUI : MonoBehaviour
         if (player != null && player.GetInventory() != null)
         {
             // Coins are counted by their shared name as resolved through PebbleBank.
-            pocketCoins = player.GetInventory().CountItems(PebbleBank.GetSharedName("Coins"));
+            pocketCoins = player.GetInventory().CountItems(PebbleBank.GetSharedName(PebbleBank.CoinItemName));
         }
         // The vault balance is a long and is shown with thousands separators.
         long vaultBalance = PebbleBank.Balance;
@@ -542,7 +542,7 @@ public class PebbleGUI : MonoBehaviour
             // For coins, GetAvailableFunds returns a long. It is clamped to int.MaxValue before
             // the cast so that a very large vault cannot wrap to a negative count and fail the
             // affordability check.
-            int count = req.Prefab == "Coins" ? (int)Math.Min(int.MaxValue, PebbleBank.GetAvailableFunds(player)) : inv.CountItems(PebbleBank.GetSharedName(req.Prefab));
+            int count = req.Prefab == PebbleBank.CoinItemName ? (int)Math.Min(int.MaxValue, PebbleBank.GetAvailableFunds(player)) : inv.CountItems(PebbleBank.GetSharedName(req.Prefab));
             bool hasEnough = count >= req.Amount;
             if (!hasEnough)
             {
@@ -553,7 +553,7 @@ public class PebbleGUI : MonoBehaviour
             string status = hasEnough ? "✓" : "✗";
             // "(Pocket + Vault)" is shown only when direct bank pay is on and the vault holds
             // coins. Otherwise the count is labelled as if it came from the pocket alone.
-            string str = req.Prefab == "Coins" && PebbleBank.UseBankForPurchases && PebbleBank.Balance > 0 
+            string str = req.Prefab == PebbleBank.CoinItemName && PebbleBank.UseBankForPurchases && PebbleBank.Balance > 0 
                 ? $"{status} {req.Name}: {count:N0} / {req.Amount:N0} (Pocket + Vault)" 
                 : $"{status} {req.Name}: {count:N0} / {req.Amount:N0}";
 
@@ -599,7 +599,7 @@ public class PebbleGUI : MonoBehaviour
             // Coin requirements go through PebbleBank.DeductFunds; every other material is removed
             // from the inventory by its shared name. This matches how counts are taken in the draw
             // loop above.
-            if (req.Prefab == "Coins")
+            if (req.Prefab == PebbleBank.CoinItemName)
             {
                 PebbleBank.DeductFunds(player, req.Amount);
             }
@@ -649,7 +649,7 @@ public class PebbleGUI : MonoBehaviour
 
         foreach (MatReq req in craftReqs)
         {
-            int count = req.Prefab == "Coins" ? (int)Math.Min(int.MaxValue, PebbleBank.GetAvailableFunds(player)) : inv.CountItems(PebbleBank.GetSharedName(req.Prefab));
+            int count = req.Prefab == PebbleBank.CoinItemName ? (int)Math.Min(int.MaxValue, PebbleBank.GetAvailableFunds(player)) : inv.CountItems(PebbleBank.GetSharedName(req.Prefab));
             bool hasEnough = count >= req.Amount;
             if (!hasEnough)
             {
@@ -657,7 +657,7 @@ public class PebbleGUI : MonoBehaviour
             }
 
             Color c = hasEnough ? ColGreenText : ColRedText;
-            string str = req.Prefab == "Coins" && PebbleBank.UseBankForPurchases && PebbleBank.Balance > 0 
+            string str = req.Prefab == PebbleBank.CoinItemName && PebbleBank.UseBankForPurchases && PebbleBank.Balance > 0 
                 ? $"{(hasEnough ? "✓" : "✗")} {req.Name}: {count:N0} / {req.Amount:N0} (Pocket + Vault)" 
                 : $"{(hasEnough ? "✓" : "✗")} {req.Name}: {count:N0} / {req.Amount:N0}";
 
@@ -681,7 +681,7 @@ public class PebbleGUI : MonoBehaviour
                     // Deduct materials
                     foreach (MatReq req in craftReqs)
                     {
-                        if (req.Prefab == "Coins")
+                        if (req.Prefab == PebbleBank.CoinItemName)
                         {
                             PebbleBank.DeductFunds(player, req.Amount);
                         }
@@ -692,7 +692,7 @@ public class PebbleGUI : MonoBehaviour
                     }
 
                     // Spawn Tier 1 Belt
-                    AddItemToInventory(player, "ELVOTIA_PebbleLiftBelt", 1, 1);
+                    AddItemToInventory(player, PebbleLiftBelt.PrefabName, 1, 1);
                     // The harness is spawned at quality 1, which displays as Tier 1.
                     player.Message(MessageHud.MessageType.Center, "<color=orange>✦ Pebble forged your Lift-Harness! ✦</color>");
                     SetStatus("Pebble's Lift-Harness forged!");
@@ -736,7 +736,7 @@ public class PebbleGUI : MonoBehaviour
 
             foreach (MatReq req in upgradeReqs)
             {
-                int count = req.Prefab == "Coins" ? (int)Math.Min(int.MaxValue, PebbleBank.GetAvailableFunds(player)) : inv.CountItems(PebbleBank.GetSharedName(req.Prefab));
+                int count = req.Prefab == PebbleBank.CoinItemName ? (int)Math.Min(int.MaxValue, PebbleBank.GetAvailableFunds(player)) : inv.CountItems(PebbleBank.GetSharedName(req.Prefab));
                 bool hasEnough = count >= req.Amount;
                 if (!hasEnough)
                 {
@@ -744,7 +744,7 @@ public class PebbleGUI : MonoBehaviour
                 }
 
                 Color c = hasEnough ? ColGreenText : ColRedText;
-                string str = req.Prefab == "Coins" && PebbleBank.UseBankForPurchases && PebbleBank.Balance > 0 
+                string str = req.Prefab == PebbleBank.CoinItemName && PebbleBank.UseBankForPurchases && PebbleBank.Balance > 0 
                     ? $"{(hasEnough ? "✓" : "✗")} {req.Name}: {count:N0} / {req.Amount:N0} (Pocket + Vault)" 
                     : $"{(hasEnough ? "✓" : "✗")} {req.Name}: {count:N0} / {req.Amount:N0}";
 
@@ -766,7 +766,7 @@ public class PebbleGUI : MonoBehaviour
                     // Deduct materials
                     foreach (MatReq req in upgradeReqs)
                     {
-                        if (req.Prefab == "Coins")
+                        if (req.Prefab == PebbleBank.CoinItemName)
                         {
                             PebbleBank.DeductFunds(player, req.Amount);
                         }
@@ -818,7 +818,7 @@ public class PebbleGUI : MonoBehaviour
         {
             // The first item matching either the drop prefab name or the shared display name is
             // taken as the harness.
-            if ((item.m_dropPrefab != null && item.m_dropPrefab.name == "ELVOTIA_PebbleLiftBelt") || item.m_shared.m_name == "Pebble's Lift-Harness")
+            if ((item.m_dropPrefab != null && item.m_dropPrefab.name == PebbleLiftBelt.PrefabName) || item.m_shared.m_name == PebbleLiftBelt.ItemName)
             {
                 return item;
             }
@@ -1105,7 +1105,7 @@ public class PebbleGUI : MonoBehaviour
         inv.RemoveItem(PebbleBank.GetSharedName(prefab), sellQuantity);
 
         // Pay Coins
-        AddItemToInventory(player, "Coins", payout);
+        AddItemToInventory(player, PebbleBank.CoinItemName, payout);
 
         // Visual feedback
         player.Message(MessageHud.MessageType.Center, $"<color=orange>✦ Sold {sellQuantity}x {prefab} for +{payout} Coins! ✦</color>");
@@ -1216,7 +1216,7 @@ public class PebbleGUI : MonoBehaviour
             {
                 inv.RemoveItem(item);
             }
-            AddItemToInventory(player, "Coins", totalGold);
+            AddItemToInventory(player, PebbleBank.CoinItemName, totalGold);
             player.Message(MessageHud.MessageType.Center, $"<color=orange>✦ Sold {totalCount} treasures for +{totalGold} Coins! ✦</color>");
             SetStatus($"Sold {totalCount} treasures for {totalGold} Coins!");
         }
@@ -1235,7 +1235,7 @@ public class PebbleGUI : MonoBehaviour
 
         // This is the pocket-only count, while availableFunds below may include the vault
         // depending on the direct-pay setting.
-        int pocketCoins = player.GetInventory().CountItems(PebbleBank.GetSharedName("Coins"));
+        int pocketCoins = player.GetInventory().CountItems(PebbleBank.GetSharedName(PebbleBank.CoinItemName));
         long bankBalance = PebbleBank.Balance;
         // This figure is shown as purchasing power and is the same value the shop tabs check
         // against.
@@ -1847,7 +1847,7 @@ public class PebbleGUI : MonoBehaviour
             bool canAfford = true;
             foreach (MatReq req in reqs)
             {
-                int count = req.Prefab == "Coins" ? (int)Math.Min(int.MaxValue, PebbleBank.GetAvailableFunds(player)) : inv.CountItems(PebbleBank.GetSharedName(req.Prefab));
+                int count = req.Prefab == PebbleBank.CoinItemName ? (int)Math.Min(int.MaxValue, PebbleBank.GetAvailableFunds(player)) : inv.CountItems(PebbleBank.GetSharedName(req.Prefab));
                 bool hasEnough = count >= req.Amount;
                 if (!hasEnough)
                 {
@@ -1855,7 +1855,7 @@ public class PebbleGUI : MonoBehaviour
                 }
 
                 Color c = hasEnough ? ColGreenText : ColRedText;
-                string str = req.Prefab == "Coins" && PebbleBank.UseBankForPurchases && PebbleBank.Balance > 0 
+                string str = req.Prefab == PebbleBank.CoinItemName && PebbleBank.UseBankForPurchases && PebbleBank.Balance > 0 
                     ? $"{(hasEnough ? "✓" : "✗")} {req.Name}: {count:N0} / {req.Amount:N0} (Pocket + Vault)" 
                     : $"{(hasEnough ? "✓" : "✗")} {req.Name}: {count:N0} / {req.Amount:N0}";
 
@@ -1877,7 +1877,7 @@ public class PebbleGUI : MonoBehaviour
                 {
                     foreach (MatReq req in reqs)
                     {
-                        if (req.Prefab == "Coins")
+                        if (req.Prefab == PebbleBank.CoinItemName)
                         {
                             PebbleBank.DeductFunds(player, req.Amount);
                         }

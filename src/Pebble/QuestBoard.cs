@@ -498,7 +498,7 @@ namespace Pebble
             if (!log.Ready.Contains(contract.Id))
                 return;
             if (contract.Coins > 0)
-                PebbleGUI.AddItemToInventory(player, "Coins", contract.Coins, 1);
+                PebbleGUI.AddItemToInventory(player, PebbleBank.CoinItemName, contract.Coins, 1);
             if (contract.BonusAmount > 0 && !string.IsNullOrEmpty(contract.BonusPrefab))
                 PebbleGUI.AddItemToInventory(player, contract.BonusPrefab, contract.BonusAmount, 1);
             if (!string.IsNullOrEmpty(contract.VendorPrefab))

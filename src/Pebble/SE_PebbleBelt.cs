@@ -112,7 +112,7 @@ namespace Pebble
         }
 
         /// <summary>
-        /// Matches on the display name, which must equal PebbleLiftBelt.ItemName. The first
+        /// Matches on the display name, PebbleLiftBelt.ItemName. The first
         /// equipped match wins, and a missing player or inventory gives null.
         /// </summary>
         public static ItemDrop.ItemData GetEquippedBelt(Player player)
@@ -123,7 +123,7 @@ namespace Pebble
 
             foreach (ItemDrop.ItemData item in inventory.GetAllItems())
             {
-                if (item.m_equipped && item.m_shared.m_name == "Pebble's Lift-Harness")
+                if (item.m_equipped && item.m_shared.m_name == PebbleLiftBelt.ItemName)
                 {
                     return item;
                 }
