@@ -10,7 +10,7 @@ using Jotunn;
 namespace Pebble
 {
     /// <summary>
-    /// Clips named by the sequence file, decoded from .wav or .mp3 files in the tracks folder.
+    /// Clips named by the dialog lines, decoded from .wav or .mp3 files in the audio folder.
     /// </summary>
     public class ClipLibrary
     {
@@ -67,7 +67,7 @@ namespace Pebble
             LastError = null;
         }
 
-        public IEnumerator LoadAll(IEnumerable<string> fileNames, string tracksDir, Action onComplete)
+        public IEnumerator LoadAll(IEnumerable<string> fileNames, string audioDir, Action onComplete)
         {
             // Clips from an earlier run are destroyed before this run starts.
             Reset();
@@ -94,7 +94,7 @@ namespace Pebble
 
                     AudioClip clip = null;
                     string failure = null;
-                    var path = Path.Combine(tracksDir, file);
+                    var path = Path.Combine(audioDir, file);
 
                     if (!File.Exists(path)) failure = "File not found in tracks folder";
                     else

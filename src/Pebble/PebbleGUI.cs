@@ -1250,10 +1250,10 @@ public class PebbleGUI : MonoBehaviour
         DrawCard(summaryCard, "✦ PEBBLE'S VAULT & TREASURY ✦", "Server-Wide Gold Storage");
 
         float curY = summaryCard.y + 34f;
-        float colW = 6f;
+        float gap = 6f;
         // Four stat boxes share the card width after 8 px padding on each side and three 6 px
         // gaps. Example: a 910 px card gives (910 − 16 − 18) / 4 = 219 px per box.
-        float statBoxW = (summaryCard.width - 16f - (colW * 3f)) / 4f;
+        float statBoxW = (summaryCard.width - 16f - (gap * 3f)) / 4f;
 
         // Stat Box 1: Bank Balance
         Rect statBank = new Rect(summaryCard.x + 8f, curY, statBoxW, 52f);
@@ -1262,19 +1262,19 @@ public class PebbleGUI : MonoBehaviour
         GUI.Label(new Rect(statBank.x + 8f, statBank.y + 22f, statBank.width - 16f, 24f), $"{bankBalance:N0} g", GetTextStyle(15, true, TextAnchor.MiddleLeft, ColGoldText));
 
         // Stat Box 2: Pocket Balance
-        Rect statPocket = new Rect(statBank.xMax + colW, curY, statBoxW, 52f);
+        Rect statPocket = new Rect(statBank.xMax + gap, curY, statBoxW, 52f);
         DrawBox(statPocket, new Color(0.06f, 0.08f, 0.12f, 0.85f), ColCardBorder, 1f);
         GUI.Label(new Rect(statPocket.x + 8f, statPocket.y + 4f, statPocket.width - 16f, 16f), "IN POCKET", GetTextStyle(10, true, TextAnchor.MiddleLeft, ColMutedText));
         GUI.Label(new Rect(statPocket.x + 8f, statPocket.y + 22f, statPocket.width - 16f, 24f), $"{pocketCoins:N0} g", GetTextStyle(15, true, TextAnchor.MiddleLeft, ColWhiteText));
 
         // Stat Box 3: Purchasing Power
-        Rect statPower = new Rect(statPocket.xMax + colW, curY, statBoxW, 52f);
+        Rect statPower = new Rect(statPocket.xMax + gap, curY, statBoxW, 52f);
         DrawBox(statPower, new Color(0.06f, 0.08f, 0.12f, 0.85f), ColCardBorder, 1f);
         GUI.Label(new Rect(statPower.x + 8f, statPower.y + 4f, statPower.width - 16f, 16f), "PURCHASING POWER", GetTextStyle(10, true, TextAnchor.MiddleLeft, ColCyanText));
         GUI.Label(new Rect(statPower.x + 8f, statPower.y + 22f, statPower.width - 16f, 24f), $"{availableFunds:N0} g", GetTextStyle(15, true, TextAnchor.MiddleLeft, ColCyanText));
 
         // Stat Box 4: Backpack Weight Burden Saved
-        Rect statWeight = new Rect(statPower.xMax + colW, curY, statBoxW, 52f);
+        Rect statWeight = new Rect(statPower.xMax + gap, curY, statBoxW, 52f);
         DrawBox(statWeight, new Color(0.06f, 0.08f, 0.12f, 0.85f), ColCardBorder, 1f);
         GUI.Label(new Rect(statWeight.x + 8f, statWeight.y + 4f, statWeight.width - 16f, 16f), "WEIGHT SAVED", GetTextStyle(10, true, TextAnchor.MiddleLeft, ColGreenText));
         GUI.Label(new Rect(statWeight.x + 8f, statWeight.y + 22f, statWeight.width - 16f, 24f), $"-{curInventoryWeightSaved:N1} kg", GetTextStyle(15, true, TextAnchor.MiddleLeft, ColGreenText));
