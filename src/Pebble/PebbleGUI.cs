@@ -47,153 +47,6 @@ public class PebbleGUI : MonoBehaviour
     private Texture2D m_whiteTex;
     private static GUIStyle s_textFieldStyle;
 
-    private struct ShopEntry
-    {
-        public string Prefab;
-        public string Name;
-        public string Desc;
-        public int Price;
-        public ShopEntry(string prefab, string name, string desc, int price)
-        {
-            Prefab = prefab; Name = name; Desc = desc; Price = price;
-        }
-    }
-
-    /// <summary>
-    /// Prefab names must match the game's item prefabs. Entries prefixed OminousUpgrade_ are
-    /// attunements rather than items, and prices are per single item.
-    /// </summary>
-    private static readonly List<ShopEntry> s_rareCurios = new List<ShopEntry>
-    {
-        new ShopEntry("Chain", "Chain", "Heavy iron link forged in crypts. Essential for armor and forge upgrades.", 75),
-        new ShopEntry("Tar", "Tar", "Viscous black pitch excavated from plains tar pits.", 25),
-        new ShopEntry("Chitin", "Chitin", "Hard abyssal barnacle shell harvested from ocean Leviathans.", 30),
-        new ShopEntry("YmirRemains", "Ymir Flesh", "Primordial earth-flesh required for Frostner and Iron Sledge.", 120),
-        new ShopEntry("SurtlingCore", "Surtling Core", "Smoldering living flame core for smelters and portals.", 40),
-        new ShopEntry("Crystal", "Golem Crystal", "Luminous mountain stone crystal with crystalline resonance.", 50),
-        new ShopEntry("Needle", "Deathsquito Needle", "Deadly sharp plains needle for needle arrows and Porcupine.", 35),
-        new ShopEntry("HardAntler", "Hard Antler", "Eikthyr's shed boss antler for crafting pickaxes.", 100),
-        new ShopEntry("CryptKey", "Swamp Crypt Key", "Ancient boss key dropped by The Elder for Sunken Crypts.", 400),
-        new ShopEntry("WitheredBone", "Withered Bone", "Ancient swamp offering required for Bonemass's altar.", 50),
-        new ShopEntry("Wishbone", "Wishbone", "Runic dowsing relic from Bonemass to locate buried silver.", 650),
-        new ShopEntry("OminousRadar", "Ominous Sounder", "Runic predator sonar & warning beacon. Base tier attuned to Meadows & Black Forest.", 450),
-        new ShopEntry("OminousUpgrade_Swamp", "Sounder Tuning: Swamp & Ocean", "Attunes Ominous Sounder to Abominations, Wraiths, and Serpents.", 350),
-        new ShopEntry("OminousUpgrade_Mountain", "Sounder Tuning: Mountain", "Attunes Ominous Sounder to Wolves, Drakes, and Stone Golems.", 500),
-        new ShopEntry("OminousUpgrade_Plains", "Sounder Tuning: Plains", "Attunes Ominous Sounder to Lox, Deathsquitos, and Berserkers.", 650),
-        new ShopEntry("OminousUpgrade_Mistlands", "Sounder Tuning: Mistlands", "Attunes Ominous Sounder to Gjall, Seekers, and Soldiers.", 850),
-        new ShopEntry("OminousUpgrade_Ashlands", "Sounder Tuning: Ashlands", "Attunes Ominous Sounder to Morgens, Valkyries, and Asksvin.", 1100),
-        new ShopEntry("GoblinTotem", "Fuling Totem", "Carved goblin idol required for Yagluth's summoning circle.", 350),
-        new ShopEntry("DragonEgg", "Dragon Egg", "200kg frozen drake egg required for Moder's mountain altar.", 650),
-        new ShopEntry("BlackCore", "Black Core", "Infused dark core required for the Galdr Table and Eitr Refinery.", 800),
-        new ShopEntry("DvergrExtractor", "Dvergr Extractor", "Precision dwarven valve required to tap Yggdrasil roots.", 1000)
-    };
-
-    private struct BarterOption
-    {
-        public string Prefab;
-        public string Name;
-        public int BundleSize;
-        public int CoinPayout;
-        public string Category;
-        public BarterOption(string prefab, string name, int bundleSize, int coinPayout, string category = "General")
-        {
-            Prefab = prefab; Name = name; BundleSize = bundleSize; CoinPayout = coinPayout; Category = category;
-        }
-    }
-
-    /// <summary>
-    /// The payout is per whole bundle. The category text is searchable in the sell tab. Chitin and
-    /// several other items appear here as well as in the shop lists, each at its own price.
-    /// </summary>
-    private static readonly List<BarterOption> s_barterOptions = new List<BarterOption>
-    {
-        // Valuables
-        new BarterOption("Amber", "Amber", 1, 5, "Valuables"),
-        new BarterOption("AmberPearl", "Amber Pearl", 1, 10, "Valuables"),
-        new BarterOption("Ruby", "Ruby", 1, 20, "Valuables"),
-        new BarterOption("SilverNecklace", "Silver Necklace", 1, 30, "Valuables"),
-
-        // Minerals
-        new BarterOption("Stone", "Quarry Stone", 25, 5, "Minerals"),
-        new BarterOption("Flint", "Flint", 10, 5, "Minerals"),
-        new BarterOption("Obsidian", "Obsidian", 10, 15, "Minerals"),
-        new BarterOption("BlackMarble", "Black Marble", 10, 20, "Minerals"),
-
-        // Metals
-        new BarterOption("Copper", "Copper Bar", 5, 20, "Metals"),
-        new BarterOption("Tin", "Tin Bar", 5, 15, "Metals"),
-        new BarterOption("Bronze", "Bronze Bar", 5, 30, "Metals"),
-        new BarterOption("Iron", "Iron Bar", 5, 40, "Metals"),
-        new BarterOption("Silver", "Silver Bar", 5, 50, "Metals"),
-        new BarterOption("BlackMetal", "Black Metal Bar", 5, 60, "Metals"),
-
-        // Timber
-        new BarterOption("Wood", "Wood", 50, 5, "Timber"),
-        new BarterOption("RoundLog", "Core Wood", 20, 10, "Timber"),
-        new BarterOption("FineWood", "Fine Wood", 20, 15, "Timber"),
-        new BarterOption("ElderBark", "Ancient Bark", 10, 15, "Timber"),
-        new BarterOption("YggdrasilWood", "Yggdrasil Wood", 10, 30, "Timber"),
-
-        // Hides
-        new BarterOption("LeatherScraps", "Leather Scraps", 10, 10, "Hides"),
-        new BarterOption("DeerHide", "Deer Hide", 5, 10, "Hides"),
-        new BarterOption("TrollHide", "Troll Hide", 1, 15, "Hides"),
-        new BarterOption("WolfPelt", "Wolf Pelt", 1, 20, "Hides"),
-        new BarterOption("LoxPelt", "Lox Pelt", 1, 35, "Hides"),
-        new BarterOption("Feathers", "Feathers", 10, 10, "Hides"),
-        new BarterOption("Chitin", "Abyssal Chitin", 5, 25, "Hides"),
-        new BarterOption("Carapace", "Carapace", 5, 35, "Hides"),
-
-        // Monster Drops
-        new BarterOption("GreydwarfEye", "Greydwarf Eyes", 10, 5, "Monster Drops"),
-        new BarterOption("Resin", "Resin", 20, 5, "Monster Drops"),
-        new BarterOption("BoneFragments", "Bone Fragments", 10, 5, "Monster Drops"),
-        new BarterOption("SurtlingCore", "Surtling Core", 1, 20, "Monster Drops"),
-        new BarterOption("Crystal", "Golem Crystal", 1, 25, "Monster Drops"),
-        new BarterOption("Needle", "Deathsquito Needle", 5, 25, "Monster Drops"),
-        new BarterOption("FreezeGland", "Freeze Gland", 5, 25, "Monster Drops"),
-        new BarterOption("Guck", "Guck", 5, 20, "Monster Drops"),
-        new BarterOption("Ooze", "Ooze", 10, 15, "Monster Drops"),
-        new BarterOption("Tar", "Tar", 5, 20, "Monster Drops"),
-        new BarterOption("Softtissue", "Soft Tissue", 5, 50, "Monster Drops"),
-
-        // Forage
-        new BarterOption("Dandelion", "Dandelions", 10, 5, "Forage"),
-        new BarterOption("Thistle", "Thistle", 5, 10, "Forage"),
-        new BarterOption("Mushroom", "Red Mushrooms", 10, 10, "Forage"),
-        new BarterOption("MushroomYellow", "Yellow Mushrooms", 10, 10, "Forage"),
-        new BarterOption("Blueberries", "Blueberries", 10, 10, "Forage"),
-        new BarterOption("Raspberry", "Raspberries", 10, 10, "Forage"),
-        new BarterOption("Cloudberry", "Cloudberries", 10, 15, "Forage"),
-        new BarterOption("Barley", "Barley", 20, 15, "Forage"),
-        new BarterOption("Flax", "Flax", 20, 15, "Forage")
-    };
-
-    private static readonly List<ShopEntry> s_potions = new List<ShopEntry>
-    {
-        new ShopEntry("MeadHealthMinor", "Minor Healing Mead", "Restores 50 health over 10 seconds.", 15),
-        new ShopEntry("MeadHealthMedium", "Medium Healing Mead", "Restores 75 health over 10 seconds.", 35),
-        new ShopEntry("MeadStaminaMinor", "Minor Stamina Mead", "Restores 80 stamina over 2 seconds.", 15),
-        new ShopEntry("MeadStaminaMedium", "Medium Stamina Mead", "Restores 160 stamina over 2 seconds.", 35),
-        new ShopEntry("MeadPoisonResist", "Poison Resistance Mead", "Grants 66% poison damage resistance for 10 min.", 25),
-        new ShopEntry("MeadFrostResist", "Frost Resistance Mead", "Provides immunity to freezing for 10 min.", 40),
-        new ShopEntry("MeadTasty", "Tasty Mead", "Accelerates stamina regen by +300% for 10 sec.", 20)
-    };
-
-    /// <summary>
-    /// Prices here are per bundle for the prefabs that DrawProvisionsTab and BuyShopItem treat as
-    /// bundles.
-    /// </summary>
-    private static readonly List<ShopEntry> s_provisions = new List<ShopEntry>
-    {
-        new ShopEntry("FishingRod", "Fishing Rod", "Essential tool for angling in lakes and seas.", 350),
-        new ShopEntry("FishingBait", "Fishing Bait (Pack of 20)", "Standard bait for catching fish along coastlines.", 10),
-        new ShopEntry("RoundLog", "Core Wood (Bundle of 10)", "Hardy pine timber for sturdy shelter poles.", 10),
-        new ShopEntry("Flint", "Flint (Bundle of 10)", "Sharp stone for early arrows, axes and knives.", 15),
-        new ShopEntry("Torch", "Torch (Set of 2)", "Provides light and warm comfort in the dark.", 5),
-        new ShopEntry("Stone", "Quarry Stone (Bundle of 25)", "Surplus stone excavated from Pebble's quarry.", 10)
-    };
-
     /// <summary>
     /// This is false when there is no instance, so callers need no null check.
     /// </summary>
@@ -955,12 +808,12 @@ public class PebbleGUI : MonoBehaviour
 
         Rect catalogueRect = new Rect(barterCard.x + 8f, searchBar.yMax + 6f, barterCard.width - 16f, barterCard.height - (searchBar.yMax - barterCard.y) - 10f);
 
-        List<Pebble.BarterOption> availableBarters = new List<Pebble.BarterOption>();
+        List<BarterOption> availableBarters = new List<BarterOption>();
         // The search is a trimmed, invariant lower-case substring match against the display name,
         // the category or the prefab name. An empty filter matches everything.
         string filterLower = (m_sellSearchFilter ?? "").Trim().ToLowerInvariant();
 
-        foreach (Pebble.BarterOption opt in PebblePricing.Data.Barter)
+        foreach (BarterOption opt in PebblePricing.Data.Barter)
         {
             int count = inv.CountItems(PebbleBank.GetSharedName(opt.Prefab));
             // The pocket filter removes only rows with a count of zero. Partial bundles stay
@@ -1984,8 +1837,8 @@ public class PebbleGUI : MonoBehaviour
             (6, "Ashlands", "Ashlands", 1100, "Flametal", "FlametalNew", 2, "Unlocks Morgen, Valkyrie, Asksvin, and Bonemaw alerts.")
         };
 
-        // The coin prices below match the OminousUpgrade_ entries in s_rareCurios. That path
-        // charges coins only, while this one also takes the listed material.
+        // The coin prices below match the OminousUpgrade_ entries in the Rare Curios pricing.
+        // That path charges coins only, while this one also takes the listed material.
         float entryH = 58f;
         float viewHeight = tuningOptions.Length * (entryH + 6f);
         Rect viewRect = new Rect(0f, 0f, r.width - 16f, viewHeight);
